@@ -1,0 +1,76 @@
+using System.Collections.Concurrent;
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using MAX.Framework.Dtos;
+
+namespace MAX.Framework.Security
+{
+    /// <summary>
+    /// 读取当前 HTTP 请求已经过 Token 中间件认证的用户信息。
+    /// </summary>
+    public class CurrentUser : ICurrentUser
+    {
+        private readonly IHttpContextAccessor _httpContextAccessor;
+
+        public CurrentUser(IHttpContextAccessor httpContextAccessor)
+        {
+            _httpContextAccessor = httpContextAccessor;
+        }
+
+        private ClaimsPrincipal? Principal => _httpContextAccessor.HttpContext?.User;
+
+        /// <summary>
+        /// 当前是否已登录。
+        /// </summary>
+        public bool IsAuthenticated => Principal?.Identity?.IsAuthenticated ?? false;
+
+        /// <summary>
+        /// 当前登录用户名。
+        /// </summary>
+        public string? UserName => GetClaimValue("user_name");
+
+        /// <summary>
+        /// 当前登录用户昵称。
+        /// </summary>
+        public string? NickName => GetClaimValue("nick_name");
+
+        public IEnumerable<Claim> Claims => Principal?.Claims ?? [];
+
+        /// <summary>
+        /// 获取指定声明值。
+        /// </summary>
+        public string? GetClaimValue(string claimType)
+        {
+            if (string.IsNullOrWhiteSpace(claimType))
+            {
+                return null;
+            }
+
+            return Principal?.FindFirst(claimType)?.Value;
+        }
+
+        /// <summary>
+        /// 获取指定声明值并转换为目标类型。
+        /// </summary>
+        public T? GetClaimValue<T>(string claimType)
+        {
+            var value = GetClaimValue(claimType);
+            if (value == null)
+            {
+                return default;
+            }
+
+            try
+            {
+                return (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch
+            {
+                return default;
+            }
+        }
+    }
+}

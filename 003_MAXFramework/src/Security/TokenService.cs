@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using FreeSql;
 using FreeSql.DataAnnotations;
-using MAX.Core.Security;
 using MAX.Framework.Security;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;

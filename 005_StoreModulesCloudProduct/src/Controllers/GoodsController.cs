@@ -206,7 +206,7 @@ public class GoodsController : AppControllerBase
 
         return new PageData<GoodsEntity>
         {
-            List = result.Goods,
+            List = result.Items,
             Total = result.Total,
             PageSize = request.PageSize,
             PageIndex = request.PageIndex
@@ -256,12 +256,12 @@ public class GoodsController : AppControllerBase
     {
         var filePath = GetDataFilePath();
 
-        if (!File.Exists(filePath))
+        if (!System.IO.File.Exists(filePath))
         {
             throw new AppException($"找不到测试数据文件: {filePath}", 404);
         }
 
-        var content = await File.ReadAllTextAsync(filePath);
+        var content = await System.IO.File.ReadAllTextAsync(filePath);
         var goods = GoodsConverterFactory.ConvertContent(content);
 
         if (goods == null)
@@ -493,7 +493,7 @@ public class GoodsController : AppControllerBase
         var raw = await _rawDataStorage.ReadAsync(goodsId);
         if (raw == null)
         {
-            File.WriteAllText("./NoGoods.txt", $"{goodsId}");
+            System.IO.File.WriteAllText("./NoGoods.txt", $"{goodsId}");
             throw new AppException($"商品原始数据不存在: {goodsId}", 404);
         }
 
@@ -506,10 +506,10 @@ public class GoodsController : AppControllerBase
     private static string GetDataFilePath()
     {
         var primary = Path.Combine(AppContext.BaseDirectory, "ImportConverters", "data.txt");
-        if (File.Exists(primary)) return primary;
+        if (System.IO.File.Exists(primary)) return primary;
 
         var fallback = Path.Combine(Directory.GetCurrentDirectory(), "ImportConverters", "data.txt");
-        if (File.Exists(fallback)) return fallback;
+        if (System.IO.File.Exists(fallback)) return fallback;
 
         return primary;
     }

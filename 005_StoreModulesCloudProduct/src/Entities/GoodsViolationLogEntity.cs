@@ -1,5 +1,4 @@
 using FreeSql.DataAnnotations;
-using MAX.Core.Attributes;
 using Store.Modules.CloudProduct.Dtos;
 
 namespace Store.Modules.CloudProduct.Entities;

@@ -27,7 +27,7 @@ internal class GoodsService : IGoodsService, MAX.Core.DependencyInjection.IScope
         _configuration = context.Configuration;
     }
 
-    public async Task<(List<GoodsEntity> goodsList, long total)> SearchGoodsAsync(GoodsSearchRequest request)
+    public async Task<(List<GoodsEntity> Items, long Total)> SearchGoodsAsync(GoodsSearchRequest request)
     {
         var searchResult = await _searchService.SearchByTitleAsync(request, GoodsSearchSortBy.Relevance);
 

@@ -99,7 +99,7 @@ public class GoodsViolationService(
             if (item == null || string.IsNullOrWhiteSpace(item.ShopId) || item.ShopId.Trim().Length > 64
                 || item.GoodsId <= 0 || item.ReasonId <= 0
                 || item.Action is not (
-                    ViolationLogAction.Delete or ViolationLogAction.SmartHide or ViolationLogAction.ViolationHide))
+                    ViolationLogAction.Report or ViolationLogAction.AutoListingExcluded or ViolationLogAction.AutoOffShelf))
                 throw new AppException($"第{index + 1}条日志须提供有效店铺编号、商品编号、违规类型和动作（1、2或3）",
                     1001);
             logs[index] = new GoodsViolationLogEntity

@@ -305,7 +305,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
         return response.Count;
     }
 
-    public async Task<(long Total, List<UserFavoritesSearchDocument> Documents)> SearchAsync(
+    public async Task<(long Total, List<UserFavoritesSearchDocument> Items)> SearchAsync(
         UserFavoritesSearchRequest request,
         UserFavoritesSortBy sortBy)
     {

@@ -3,7 +3,6 @@ using MAX.Framework.Validation;
 using MAX.Framework.Commons;
 using FreeSql;
 using FreeSql.DataAnnotations;
-using Store.Framework.Infrastructure.Data.FreeSql;
 using Store.Modules.CloudProduct.Dtos;
 using Store.Modules.CloudProduct.Entities;
 using Store.Modules.CloudProduct.Enums;
@@ -279,7 +278,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         return goodsIds.Select(x => x > 0 && favoritedIds.Contains(x)).ToList();
     }
 
-    public async Task<(List<UserFavoriteItem> Items, long TotalCount)> SearchFavoritesAsync(UserFavoritesSearchRequest request)
+    public async Task<(List<UserFavoriteItem> Items, long Total)> SearchFavoritesAsync(UserFavoritesSearchRequest request)
     {
         if (request == null) throw new AppException("请求参数不能为空", 1001);
         var userName = request.UserName?.Trim() ?? string.Empty;

@@ -206,11 +206,11 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
     /// </summary>
     public async Task UpdateSafetyAsync(string documentId, bool isSafe)
     {
-        // Only IsSafe is sent as a partial document, leaving the rest of the indexed fields as
+        // Only is_safe (the mapped name of IsSafe) is sent as a partial document, leaving the rest of the indexed fields as
         // they are.
         var updateResponse = await _client.UpdateAsync<UserFavoritesSearchDocument, object>(documentId, u => u
             .Index(_indexName)
-            .Doc(new { IsSafe = isSafe })
+            .Doc(new { is_safe = isSafe })
             .Refresh(Refresh.WaitFor));
 
         if (!updateResponse.IsValid)

@@ -1,0 +1,203 @@
+#!/usr/bin/env python3
+# Stand-in for the chat-completions model endpoint (Qwen, OpenAI-compatible) that
+# 005_StoreModulesCloudProduct/src/Providers/QwenInspectionIntegration.cs calls; the real model
+# is not available here. It is NOT the real product and understands no prompt: it reads the
+# image(s) sent as data URLs (image_url parts of the messages), runs Debian's tesseract OCR on
+# each, and answers the recognized non-empty lines, top to bottom, as the JSON string array that
+# the prompt asks for, inside the chat-completions response shape.
+#
+#   POST <any path ending in /chat/completions, or />   Authorization: Bearer <key>
+#        {"model": "...", "messages": [{"role": "user", "content": [
+#            {"type": "image_url", "image_url": {"url": "data:image/png;base64,..."}},
+#            {"type": "text", "text": "..."}]}], "stream": false}
+#   -> {"id", "object": "chat.completion", "created", "model",
+#       "choices": [{"index": 0, "message": {"role": "assistant", "content": "[\"line 1\", ...]"},
+#                    "finish_reason": "stop"}], "usage": {...}}
+#
+# The only key accepted is --api-key, else env MODEL_API_KEY, else "local-model-key".
+# OCR languages: chi_sim+eng when tesseract has chi_sim, else eng (see `tesseract --list-langs`).
+#
+# Usage: python3 server.py [--host 127.0.0.1] [--port 18081] [--api-key KEY]
+import argparse
+import base64
+import binascii
+import json
+import os
+import re
+import signal
+import subprocess
+import sys
+import tempfile
+import threading
+import time
+import uuid
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlsplit
+
+API_KEY = "local-model-key"
+LANGS = "eng"
+EXTENSIONS = {"image/jpeg": ".jpg", "image/jpg": ".jpg", "image/png": ".png", "image/webp": ".webp",
+              "image/gif": ".gif", "image/bmp": ".bmp", "image/tiff": ".tif"}
+DATA_URL = re.compile(r"data:([\w.+-]+/[\w.+-]+)?((?:;[^,;]*)*?);base64,(.*)", re.S)
+
+
+class ApiError(Exception):
+    def __init__(self, status, message, type_="invalid_request_error", code=None):
+        super().__init__(message)
+        self.status, self.message, self.type, self.code = status, message, type_, code
+
+    def body(self):
+        return {"error": {"message": self.message, "type": self.type, "param": None, "code": self.code}}
+
+
+def ocr_languages():
+    try:
+        out = subprocess.run(["tesseract", "--list-langs"], capture_output=True, text=True, timeout=30).stdout
+    except (OSError, subprocess.TimeoutExpired):
+        return "eng"
+    langs = set(out.split()[1:] if out else [])
+    return "chi_sim+eng" if "chi_sim" in langs else "eng"
+
+
+def images_of(messages):
+    """(media type, bytes) of every image_url part of the messages, in order."""
+    images = []
+    for message in messages:
+        content = message.get("content") if isinstance(message, dict) else None
+        for part in content if isinstance(content, list) else []:
+            if not isinstance(part, dict) or part.get("type") != "image_url":
+                continue
+            image_url = part.get("image_url")
+            url = image_url.get("url") if isinstance(image_url, dict) else image_url
+            m = DATA_URL.fullmatch(url or "")
+            if not m:
+                raise ApiError(400, "This stand-in only reads images given as base64 data URLs "
+                                    "(data:<media type>;base64,...).", code="invalid_image_url")
+            try:
+                data = base64.b64decode(m.group(3), validate=True)
+            except (binascii.Error, ValueError):
+                raise ApiError(400, "The image data URL does not hold valid base64.", code="invalid_image_url")
+            images.append((m.group(1) or "application/octet-stream", data))
+    return images
+
+
+def recognize(media_type, data):
+    """Non-empty text lines that tesseract reads in one image, top to bottom."""
+    with tempfile.TemporaryDirectory(prefix="model-endpoint-") as folder:
+        path = os.path.join(folder, "image" + EXTENSIONS.get(media_type.lower(), ".img"))
+        with open(path, "wb") as f:
+            f.write(data)
+        try:
+            run = subprocess.run(["tesseract", path, "-", "-l", LANGS], capture_output=True, timeout=300)
+        except FileNotFoundError:
+            raise ApiError(500, "tesseract is not installed on this machine.", "server_error")
+        except subprocess.TimeoutExpired:
+            raise ApiError(504, "OCR of the image took too long.", "server_error")
+    if run.returncode != 0:
+        reason = run.stderr.decode("utf-8", "replace").strip().splitlines()
+        raise ApiError(400, "The image could not be read: " + (reason[-1] if reason else "unknown error"),
+                       code="invalid_image")
+    return [line.strip() for line in run.stdout.decode("utf-8", "replace").splitlines() if line.strip()]
+
+
+def complete(request):
+    if not isinstance(request, dict):
+        raise ApiError(400, "The request body must be a JSON object.")
+    model, messages = request.get("model"), request.get("messages")
+    if not isinstance(model, str) or not model:
+        raise ApiError(400, "you must provide a model parameter", code="missing_model")
+    if not isinstance(messages, list) or not messages:
+        raise ApiError(400, "messages must be a non-empty array", code="invalid_messages")
+    if request.get("stream"):
+        raise ApiError(400, "stream=true is not supported by this stand-in.", code="unsupported_stream")
+    images = images_of(messages)
+    if not images:
+        raise ApiError(400, "This stand-in only does OCR: send at least one image_url part.", code="missing_image")
+    lines = [line for media_type, data in images for line in recognize(media_type, data)]
+    content = json.dumps(lines, ensure_ascii=False)
+    prompt_chars = sum(len(json.dumps(m, ensure_ascii=False)) for m in messages)
+    usage = {"prompt_tokens": prompt_chars // 4, "completion_tokens": len(content) // 2}  # rough estimates
+    usage["total_tokens"] = usage["prompt_tokens"] + usage["completion_tokens"]
+    return {"id": "chatcmpl-" + uuid.uuid4().hex, "object": "chat.completion", "created": int(time.time()),
+            "model": model, "system_fingerprint": None,
+            "choices": [{"index": 0, "message": {"role": "assistant", "content": content},
+                         "finish_reason": "stop", "logprobs": None}],
+            "usage": usage}
+
+
+def read_body(handler):
+    """The request body, whether sent with Content-Length or chunked (as .NET's PostAsJsonAsync does)."""
+    if handler.headers.get("Transfer-Encoding", "").lower() != "chunked":
+        return handler.rfile.read(int(handler.headers.get("Content-Length") or 0))
+    data = b""
+    while True:
+        size = int(handler.rfile.readline().split(b";")[0].strip() or b"0", 16)
+        if size == 0:
+            while handler.rfile.readline().strip():  # trailers
+                pass
+            return data
+        data += handler.rfile.read(size)
+        handler.rfile.readline()
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+    server_version = "model-endpoint-standin"
+
+    def reply(self, status, payload):
+        data = json.dumps(payload, ensure_ascii=False).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json; charset=utf-8")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def do_POST(self):
+        path = urlsplit(self.path).path.rstrip("/")
+        raw = read_body(self)
+        try:
+            if path and not path.endswith("/chat/completions"):
+                raise ApiError(404, f"Unknown path {path}; this stand-in serves /chat/completions.", code="not_found")
+            auth = self.headers.get("Authorization", "")
+            if auth != "Bearer " + API_KEY:
+                raise ApiError(401, "Incorrect API key provided.", code="invalid_api_key")
+            try:
+                request = json.loads(raw.decode("utf-8-sig"))
+            except ValueError:
+                raise ApiError(400, "The request body is not valid JSON.", code="invalid_json")
+            self.reply(200, complete(request))
+        except ApiError as e:
+            self.reply(e.status, e.body())
+
+    def do_GET(self):
+        self.reply(405, ApiError(405, "Use POST /chat/completions.").body())
+
+    def log_request(self, code="-", size="-"):
+        sys.stderr.write(f"model-endpoint {self.client_address[0]} {self.command} {self.path} {code}\n")
+
+    def log_error(self, *args):
+        pass  # the request line is logged once by log_request
+
+
+def main():
+    global API_KEY, LANGS
+    parser = argparse.ArgumentParser(description="chat-completions OCR stand-in (not the real model)")
+    parser.add_argument("--host", default="127.0.0.1")
+    parser.add_argument("--port", type=int, default=18081)
+    parser.add_argument("--api-key", default=os.environ.get("MODEL_API_KEY") or "local-model-key")
+    args = parser.parse_args()
+    API_KEY, LANGS = args.api_key, ocr_languages()
+    server = ThreadingHTTPServer((args.host, args.port), Handler)
+    server.daemon_threads = True
+    stop = lambda *_: threading.Thread(target=server.shutdown, daemon=True).start()
+    signal.signal(signal.SIGTERM, stop)
+    signal.signal(signal.SIGINT, stop)
+    sys.stderr.write(f"model endpoint stand-in (tesseract -l {LANGS}) listening on http://{args.host}:{server.server_address[1]}\n")
+    try:
+        server.serve_forever()
+    finally:
+        server.server_close()
+
+
+if __name__ == "__main__":
+    main()

@@ -1,7 +1,7 @@
 namespace Store.Tests;
 
 [Collection("host")]
-public class AuthTests(StoreHost host)
+public class AuthTests(SharedHost host)
 {
     private static int Code(System.Text.Json.JsonElement reply) => reply.GetProperty("code").GetInt32();
 

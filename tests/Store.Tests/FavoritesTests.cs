@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Store.Tests;
 
 [Collection("host")]
-public class FavoritesTests(StoreHost host)
+public class FavoritesTests(SharedHost host)
 {
     private static int Code(JsonElement reply) => reply.GetProperty("code").GetInt32();
 

@@ -65,7 +65,7 @@ public sealed class Labelled
 }
 
 [Collection("host")]
-public class FrameworkTests(StoreHost host)
+public class FrameworkTests(SharedHost host)
 {
     private static long Accounts(string name) => (long)StoreHost.Scalar("SELECT COUNT(*) FROM norlelor.`user` WHERE user_name LIKE @p0", name + "%")!;
 
@@ -129,7 +129,7 @@ public class FrameworkTests(StoreHost host)
     public async Task AddStore_and_UseStore_run_modules_and_startups_in_priority_order()
     {
         RecordingPoint.Calls.Clear();
-        await using var fresh = new StoreHost();
+        await using var fresh = new StoreHost("Development");
         _ = fresh.Services;
         Assert.Equal([
             "HighPoint.AddModule", "LowPoint.AddModule",

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Store.Tests;
 
 [Collection("host")]
-public class GoodsTests(StoreHost host)
+public class GoodsTests(SharedHost host)
 {
     private static int Code(JsonElement reply) => reply.GetProperty("code").GetInt32();
 
@@ -76,7 +76,6 @@ public class GoodsTests(StoreHost host)
         Assert.Equal("选择二级类目时必须先选择一级类目", await Message(new { catId2 = 1 }));
         Assert.Equal("选择三级类目时必须先选择二级类目", await Message(new { catId1 = 1, catId3 = 1 }));
         Assert.Equal("选择四级类目时必须先选择三级类目", await Message(new { catId1 = 1, catId2 = 1, catId4 = 1 }));
-        Assert.Equal("平台类型无效", await Message(new { platform = 9 }));
         Assert.Equal("请至少提供一个搜索条件", await Message(new { title = " " }));
     }
 

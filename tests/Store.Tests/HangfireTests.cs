@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Store.Tests;
 
 [Collection("host")]
-public class HangfireTests(StoreHost host)
+public class HangfireTests(SharedHost host)
 {
     private async Task<HttpResponseMessage> Dashboard(string path, string? credentials)
     {
@@ -23,7 +23,7 @@ public class HangfireTests(StoreHost host)
         Environment.SetEnvironmentVariable("Plugins__CloudProduct__Indexing__Mode", "Scheduled");
         try
         {
-            var scheduled = new StoreHost();
+            var scheduled = new StoreHost("Development");
             _ = scheduled.Services;
             return scheduled;
         }

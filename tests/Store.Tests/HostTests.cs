@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Store.Tests;
 
 [Collection("host")]
-public class HostTests(StoreHost host)
+public class HostTests(SharedHost host)
 {
     [Fact]
     public async Task Start_serves_host_and_plugin_routes()
@@ -29,7 +29,8 @@ public class HostTests(StoreHost host)
 
         var wrongType = await host.Send(HttpMethod.Post, "/api/Auth/Login",
             new StringContent("userName=a", System.Text.Encoding.UTF8, "text/plain"));
-        Assert.Equal(1001, wrongType.GetProperty("code").GetInt32());
+        // The 415 wrapper serializes with default options, so its names stay PascalCase.
+        Assert.Equal(1001, wrongType.GetProperty("Code").GetInt32());
     }
 
     [Fact]

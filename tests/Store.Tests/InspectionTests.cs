@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Store.Tests;
 
 [Collection("host")]
-public class InspectionTests(StoreHost host)
+public class InspectionTests(SharedHost host)
 {
     private const string Quota = "http://127.0.0.1:18082";
     private static readonly string Words = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "words.png")));

@@ -20,8 +20,6 @@ public class StoreHost(string environment = "Development", params (string Key, s
 {
     public const string Database = "Server=127.0.0.1;Port=3306;Database=store;Uid=store;Pwd=store;SslMode=Disabled;CharSet=utf8mb4";
 
-    public StoreHost() : this("Development") { }
-
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment(environment);
@@ -79,5 +77,8 @@ public class StoreHost(string environment = "Development", params (string Key, s
     }
 }
 
+/// <summary>The host that the tests of the "host" collection share.</summary>
+public sealed class SharedHost() : StoreHost("Development");
+
 [CollectionDefinition("host")]
-public class HostCollection : ICollectionFixture<StoreHost>;
+public class HostCollection : ICollectionFixture<SharedHost>;

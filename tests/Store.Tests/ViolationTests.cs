@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Store.Tests;
 
 [Collection("host")]
-public class ViolationTests(StoreHost host)
+public class ViolationTests(SharedHost host)
 {
     private static int Code(JsonElement reply) => reply.GetProperty("code").GetInt32();
 

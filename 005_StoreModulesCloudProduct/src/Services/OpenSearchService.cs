@@ -24,14 +24,9 @@ internal class OpenSearchService : IOpenSearchService
     private static readonly TimeSpan QueryTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan AdminTimeout = TimeSpan.FromSeconds(30);
 
-    /// <summary>
-    /// 索引按默认设置创建，from + size 超过 index.max_result_window（默认 10000）时节点会拒绝检索。
-    /// </summary>
-    private const int MaxResultWindow = 10000;
     private const int MaxPageSize = 2000;
 
     private const string IndexNotFoundError = "index_not_found_exception";
-    private const string IndexAlreadyExistsError = "resource_already_exists_exception";
 
     private readonly string _nodeUrl;
     private readonly string _indexName;
@@ -155,19 +150,10 @@ internal class OpenSearchService : IOpenSearchService
         // IK 分析器只有在节点安装了分词插件时才存在；节点拒绝创建时改用 standard 分析器重试一次，
         // 此时中文标题按单字切分。连不上节点时不重试，直接报错。
         var createResponse = await TryCreateIndexAsync(useIk: true);
-        if (!createResponse.IsValid &&
-            createResponse.ApiCall?.HttpStatusCode != null &&
-            !IsError(createResponse, IndexAlreadyExistsError))
+        if (!createResponse.IsValid && createResponse.ApiCall?.HttpStatusCode != null)
         {
             _logger.LogWarning("IK 分词插件不可用，商品索引已回退到 standard 分析器，中文分词将失效。");
             createResponse = await TryCreateIndexAsync(useIk: false);
-        }
-
-        // 并发写入时另一个请求可能刚好先建好了索引，此时视为创建成功。
-        if (!createResponse.IsValid && IsError(createResponse, IndexAlreadyExistsError))
-        {
-            _logger.LogInformation("商品索引 [{Index}] 已由其他请求创建。", _indexName);
-            return true;
         }
 
         // 只有 IK 尝试和 standard 回退都失败（或节点不可用）时才会走到这里。
@@ -377,11 +363,7 @@ internal class OpenSearchService : IOpenSearchService
         if (pageSize > MaxPageSize) pageSize = MaxPageSize;
 
         // 偏移按修正后的页码计算，例如每页 50 条的第 3 页跳过 100 条。
-        var from = (long)(pageIndex - 1) * pageSize;
-        if (from + pageSize > MaxResultWindow)
-        {
-            throw new AppException($"最多只能查看前 {MaxResultWindow} 条搜索结果，请缩小搜索范围", 1001);
-        }
+        var from = (pageIndex - 1) * pageSize;
 
         // 多个关键词用空格（含全角空格）分隔，每个关键词都必须命中标题；
         // 单个关键词内的分词也必须全部命中（operator=and），避免按单字回退时几乎所有商品都匹配。
@@ -468,7 +450,7 @@ internal class OpenSearchService : IOpenSearchService
                     .Descending(SortSpecialField.Score)
                     .Ascending(x => x.Id);
             })
-            .From((int)from)
+            .From(from)
             .Size(pageSize)
             .TrackTotalHits(true)
             .RequestConfiguration(r => r.RequestTimeout(QueryTimeout)));

@@ -11,8 +11,9 @@
 #     analyzer is implemented, so any other, e.g. the IK plug-in's ik_max_word / ik_smart, is refused
 #     with 400 like a node without that plug-in), HEAD, GET, DELETE, POST _refresh.
 #   - Documents: PUT _doc/{id}, POST _update/{id} (partial `doc` merged into the stored one),
-#     _bulk (index and delete), _count, _search. There is no automatic index creation or dynamic
-#     mapping: a write to a missing index gets index_not_found_exception (the callers create first).
+#     _bulk (index and delete), _count (of all documents), _search. Fields are top-level (the
+#     callers' documents are flat). There is no automatic index creation or dynamic mapping: a write
+#     to a missing index gets index_not_found_exception (the callers create the index first).
 #   - Every write is searchable at once, so ?refresh and _refresh have nothing left to do.
 #   - Queries: bool (must, filter, must_not), term, range (gt/gte/lt/lte), match (operator or/and),
 #     exists; values compared by their mapped type (numbers, boolean, date, keyword, text tokens).
@@ -158,7 +159,8 @@ def q_bool(body, ix):
     if unknown:
         raise bad_request(f"[bool] [{sorted(unknown)[0]}] is not supported by this stand-in", "parsing_exception")
     clauses = {k: v if isinstance(v, list) else [v] for k, v in body.items()}
-    must, filters, must_not = ([compile_query(c, ix) for c in clauses.get(k, [])] for k in ("must", "filter", "must_not"))
+    must, filters, must_not = ([compile_query(c, ix) for c in clauses.get(k, [])]
+                               for k in ("must", "filter", "must_not"))
     plain = not (must or filters or must_not)  # an empty bool matches everything, like match_all
 
     def run(source):
@@ -235,28 +237,28 @@ def parse_sort(spec):
         order = str(opts.get("order", "desc" if field == "_score" else "asc")).lower()
         if order not in ("asc", "desc"):
             raise bad_request(f"Unknown SortOrder [{order}]")
-        out.append((field, order, opts.get("missing", "_last")))
+        missing = opts.get("missing", "_last")
+        if missing not in ("_first", "_last"):
+            raise bad_request(f"sort [missing] [{missing}] is not supported by this stand-in")
+        out.append((field, order, missing))
     return out
 
 
-def sort_hits(hits, sorts, ix):
-    """hits: [(id, source, score)] in write order; a stable sort keeps that order for ties."""
-    for field, order, missing in reversed(sorts):
-        if field == "_score":
-            hits.sort(key=lambda h: h[2], reverse=order == "desc")
-            continue
-        if ix.field_type(field) is None:
-            raise EsError(400, "search_phase_execution_exception", "all shards failed", root_cause=[{
-                "type": "query_shard_exception", "reason": f"No mapping found for [{field}] in order to sort on"}])
-        pick = min if order == "asc" else max
-        keyed = [(pick(vs) if (vs := ix.values(h[1], field)) else None, h) for h in hits]
-        present = sorted((k for k in keyed if k[0] is not None), key=lambda k: k[0], reverse=order == "desc")
-        absent = [k for k in keyed if k[0] is None]  # _last / _first hold for both orders
-        hits[:] = [h for _, h in (absent + present if missing == "_first" else present + absent)]
+def sort_values(ix, source, score, sorts):
+    """The sort key of a hit: its score, or per field the lowest (asc) or highest (desc) value, or None."""
+    keys = []
+    for field, order, _ in sorts:
+        values = [score] if field == "_score" else ix.values(source, field)
+        keys.append((min if order == "asc" else max)(values) if values else None)
+    return keys
 
 
-def sort_values(hit, sorts, ix):
-    return [hit[2] if f == "_score" else next(iter(ix.values(hit[1], f)), None) for f, _, _ in sorts]
+def sort_hits(hits, sorts):
+    """hits: [(keys, id, source, score)] in write order; each stable pass keeps that order for ties."""
+    for n, (field, order, missing) in reversed(list(enumerate(sorts))):
+        present = sorted((h for h in hits if h[0][n] is not None), key=lambda h: h[0][n], reverse=order == "desc")
+        absent = [h for h in hits if h[0][n] is None]  # _first / _last hold for both orders
+        hits[:] = absent + present if missing == "_first" else present + absent
 
 
 SEARCH_KEYS = {"query", "from", "size", "sort", "track_total_hits"}
@@ -273,20 +275,25 @@ def search(ix, body):
         raise EsError(400, "search_phase_execution_exception", "all shards failed", root_cause=[{
             "type": "illegal_argument_exception", "reason": f"Result window is too large, from + size must be less "
             f"than or equal to: [10000] but was [{from_ + size}]."}])
-    match = compile_query(body.get("query"), ix)
-    hits = [(i, s, score) for i, s in ix.docs.items() if (score := match(s)) is not None]
     sorts = parse_sort(body["sort"]) if body.get("sort") else [("_score", "desc", "_last")]
-    sort_hits(hits, sorts, ix)
+    for field, _, _ in sorts:
+        if field != "_score" and ix.field_type(field) is None:
+            raise EsError(400, "search_phase_execution_exception", "all shards failed", root_cause=[{
+                "type": "query_shard_exception", "reason": f"No mapping found for [{field}] in order to sort on"}])
+    match = compile_query(body.get("query"), ix)
+    hits = [(sort_values(ix, s, score, sorts), i, s, score) for i, s in ix.docs.items()
+            if (score := match(s)) is not None]
+    sort_hits(hits, sorts)
     scored = any(f == "_score" for f, _, _ in sorts)
     page = [{"_index": ix.name, "_type": "_doc", "_id": i, "_score": score if scored else None, "_source": s,
-             **({"sort": sort_values((i, s, score), sorts, ix)} if body.get("sort") else {})}
-            for i, s, score in hits[from_:from_ + size]]
+             **({"sort": keys} if body.get("sort") else {})}
+            for keys, i, s, score in hits[from_:from_ + size]]
     track = body.get("track_total_hits", 10000)
     limit = len(hits) if track is True else int(track) if track is not False else None
     total = {} if limit is None else {"total": {"value": min(len(hits), limit),
                                                 "relation": "eq" if len(hits) <= limit else "gte"}}
     return {"took": 0, "timed_out": False, "_shards": {"total": 1, "successful": 1, "skipped": 0, "failed": 0},
-            "hits": {**total, "max_score": max((h[2] for h in hits), default=None) if scored else None,
+            "hits": {**total, "max_score": max((h[3] for h in hits), default=None) if scored else None,
                      "hits": page}}
 
 
@@ -410,15 +417,13 @@ class Node:
             if route == ("DELETE", "{}"):
                 del self.indices[ix.name]
                 return 200, {"acknowledged": True}
-            if route in (("POST", "{}", "_refresh"), ("GET", "{}", "_refresh")):
+            if route == ("POST", "{}", "_refresh"):
                 return 200, {"_shards": {"total": 1, "successful": 1, "failed": 0}}
-            if route in (("POST", "{}", "_bulk"), ("PUT", "{}", "_bulk")):
+            if route == ("POST", "{}", "_bulk"):
                 return 200, self.bulk(ix.name, raw)
-            if route in (("GET", "{}", "_count"), ("POST", "{}", "_count")):
-                match = compile_query(body().get("query"), ix)
-                return 200, {"count": sum(1 for s in ix.docs.values() if match(s) is not None),
-                             "_shards": {"total": 1, "successful": 1, "skipped": 0, "failed": 0}}
-            if route in (("GET", "{}", "_search"), ("POST", "{}", "_search")):
+            if route == ("GET", "{}", "_count"):
+                return 200, {"count": len(ix.docs), "_shards": {"total": 1, "successful": 1, "skipped": 0, "failed": 0}}
+            if route == ("POST", "{}", "_search"):
                 return 200, search(ix, body())
             if route == ("PUT", "{}", "_doc", "{}"):
                 status, result = self.index_doc(ix, parts[2], body())

@@ -24,15 +24,15 @@ import binascii
 import json
 import os
 import re
-import signal
 import subprocess
 import sys
 import tempfile
-import threading
 import time
 import uuid
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from standin import StandinHandler, serve  # noqa: E402
 
 API_KEY = "local-model-key"
 LANGS = "eng"
@@ -125,36 +125,13 @@ def complete(request):
             "usage": usage}
 
 
-def read_body(handler):
-    """The request body, whether sent with Content-Length or chunked (as .NET's PostAsJsonAsync does)."""
-    if handler.headers.get("Transfer-Encoding", "").lower() != "chunked":
-        return handler.rfile.read(int(handler.headers.get("Content-Length") or 0))
-    data = b""
-    while True:
-        size = int(handler.rfile.readline().split(b";")[0].strip() or b"0", 16)
-        if size == 0:
-            while handler.rfile.readline().strip():  # trailers
-                pass
-            return data
-        data += handler.rfile.read(size)
-        handler.rfile.readline()
-
-
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(StandinHandler):
     server_version = "model-endpoint-standin"
-
-    def reply(self, status, payload):
-        data = json.dumps(payload, ensure_ascii=False).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+    log_name = "model-endpoint"
 
     def do_POST(self):
         path = urlsplit(self.path).path.rstrip("/")
-        raw = read_body(self)
+        raw = self.read_body()
         try:
             if path and not path.endswith("/chat/completions"):
                 raise ApiError(404, f"Unknown path {path}; this stand-in serves /chat/completions.", code="not_found")
@@ -172,12 +149,6 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         self.reply(405, ApiError(405, "Use POST /chat/completions.").body())
 
-    def log_request(self, code="-", size="-"):
-        sys.stderr.write(f"model-endpoint {self.client_address[0]} {self.command} {self.path} {code}\n")
-
-    def log_error(self, *args):
-        pass  # the request line is logged once by log_request
-
 
 def main():
     global API_KEY, LANGS
@@ -187,16 +158,7 @@ def main():
     parser.add_argument("--api-key", default=os.environ.get("MODEL_API_KEY") or "local-model-key")
     args = parser.parse_args()
     API_KEY, LANGS = args.api_key, ocr_languages()
-    server = ThreadingHTTPServer((args.host, args.port), Handler)
-    server.daemon_threads = True
-    stop = lambda *_: threading.Thread(target=server.shutdown, daemon=True).start()
-    signal.signal(signal.SIGTERM, stop)
-    signal.signal(signal.SIGINT, stop)
-    sys.stderr.write(f"model endpoint stand-in (tesseract -l {LANGS}) listening on http://{args.host}:{server.server_address[1]}\n")
-    try:
-        server.serve_forever()
-    finally:
-        server.server_close()
+    serve(Handler, args.host, args.port, f"model endpoint stand-in (tesseract -l {LANGS})")
 
 
 if __name__ == "__main__":

@@ -23,11 +23,12 @@ import argparse
 import ipaddress
 import json
 import os
-import signal
 import sys
 import threading
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from standin import StandinHandler, serve  # noqa: E402
 
 API_KEY = "local-quota-key"
 QUOTAS = {}  # user name -> remaining image analyses
@@ -65,37 +66,14 @@ def grant(body):
     return result(200, "操作成功", quota)
 
 
-def read_body(handler):
-    """The request body, whether sent with Content-Length or chunked (as .NET's PostAsJsonAsync does)."""
-    if handler.headers.get("Transfer-Encoding", "").lower() != "chunked":
-        return handler.rfile.read(int(handler.headers.get("Content-Length") or 0))
-    data = b""
-    while True:
-        size = int(handler.rfile.readline().split(b";")[0].strip() or b"0", 16)
-        if size == 0:
-            while handler.rfile.readline().strip():  # trailers
-                pass
-            return data
-        data += handler.rfile.read(size)
-        handler.rfile.readline()
-
-
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(StandinHandler):
     server_version = "quota-service-standin"
-
-    def reply(self, status, payload):
-        data = json.dumps(payload, ensure_ascii=False).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+    log_name = "quota-service"
 
     def do_POST(self):
         url = urlsplit(self.path)
         params = {k: v[-1] for k, v in parse_qs(url.query, keep_blank_values=True).items()}
-        raw = read_body(self)
+        raw = self.read_body()
         action = url.path.rstrip("/")
         if action in ("/wxxd_user/GetUserImageAnalysisQuota", "/wxxd_user/UseImageAnalysisQuota"):
             return self.reply(200, quota_call(action.rsplit("/", 1)[1], params))
@@ -112,13 +90,6 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         self.reply(405, result(405, "请使用 POST"))
 
-    def log_request(self, code="-", size="-"):
-        path = urlsplit(self.path).path  # the query holds the token: keep it out of the log
-        sys.stderr.write(f"quota-service {self.client_address[0]} {self.command} {path} {code}\n")
-
-    def log_error(self, *args):
-        pass  # the request line is logged once by log_request
-
 
 def main():
     global API_KEY
@@ -128,16 +99,7 @@ def main():
     parser.add_argument("--api-key", default=os.environ.get("QUOTA_API_KEY") or "local-quota-key")
     args = parser.parse_args()
     API_KEY = args.api_key
-    server = ThreadingHTTPServer((args.host, args.port), Handler)
-    server.daemon_threads = True
-    stop = lambda *_: threading.Thread(target=server.shutdown, daemon=True).start()
-    signal.signal(signal.SIGTERM, stop)
-    signal.signal(signal.SIGINT, stop)
-    sys.stderr.write(f"quota service stand-in listening on http://{args.host}:{server.server_address[1]}\n")
-    try:
-        server.serve_forever()
-    finally:
-        server.server_close()
+    serve(Handler, args.host, args.port, "quota service stand-in")
 
 
 if __name__ == "__main__":

@@ -27,12 +27,14 @@ import argparse
 import datetime
 import json
 import math
+import os
 import re
-import signal
 import sys
 import threading
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from standin import StandinHandler, serve  # noqa: E402
 
 CLUSTER_NAME = "store-search-standin"
 
@@ -444,14 +446,14 @@ class Node:
 NODE = Node()
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(StandinHandler):
     server_version = "search-node-standin"
+    log_name = "search-node"
 
     def handle_any(self):
         url = urlsplit(self.path)
         params = {k: v[-1] for k, v in parse_qs(url.query, keep_blank_values=True).items()}
-        raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        raw = self.read_body()
         try:
             status, payload = NODE.handle(self.command, url.path, raw)
         except EsError as e:
@@ -461,22 +463,9 @@ class Handler(BaseHTTPRequestHandler):
         except Exception as e:  # a bug in the stand-in: answer it like a node would answer a failure
             status, payload = 500, EsError(500, "exception", f"{type(e).__name__}: {e}").body()
         pretty = params.get("pretty", "false") != "false"
-        data = b"" if payload is None else json.dumps(payload, ensure_ascii=False, indent=2 if pretty else None).encode()
-        self.send_response(status)
-        self.send_header("X-elastic-product", "Elasticsearch")
-        self.send_header("Content-Type", "application/json; charset=UTF-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.reply(status, payload, [("X-elastic-product", "Elasticsearch")], indent=2 if pretty else None)
 
     do_GET = do_HEAD = do_PUT = do_POST = do_DELETE = handle_any
-
-    def log_request(self, code="-", size="-"):
-        sys.stderr.write(f"search-node {self.client_address[0]} {self.command} {self.path} {code}\n")
-
-    def log_error(self, *args):
-        pass  # the request line is logged once by log_request
 
 
 def main():
@@ -484,16 +473,7 @@ def main():
     parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--port", type=int, default=9200)
     args = parser.parse_args()
-    server = ThreadingHTTPServer((args.host, args.port), Handler)
-    server.daemon_threads = True
-    stop = lambda *_: threading.Thread(target=server.shutdown, daemon=True).start()
-    signal.signal(signal.SIGTERM, stop)
-    signal.signal(signal.SIGINT, stop)
-    sys.stderr.write(f"search node stand-in listening on http://{args.host}:{server.server_address[1]}\n")
-    try:
-        server.serve_forever()
-    finally:
-        server.server_close()
+    serve(Handler, args.host, args.port, "search node stand-in")
 
 
 if __name__ == "__main__":

@@ -277,10 +277,9 @@ internal class OpenSearchService : IOpenSearchService
             .RequestConfiguration(r => r.RequestTimeout(AdminTimeout)));
 
         // 整个请求失败（连不上节点、超时、请求被拒）时抛出；单条失败不影响其他文档，只返回成功写入的 ID。
-        // 错误信息不带请求体（批量请求体可能很大），只给出状态码和原因。
         if (response.ApiCall?.Success != true || response.Items == null)
         {
-            throw new AppException("批量写入商品索引失败: " + Describe(response, AdminTimeout), 2001);
+            throw new AppException("批量写入商品索引失败: " + response.DebugInformation, 2001);
         }
 
         var indexedIds = new List<long>(docs.Count);
@@ -333,7 +332,7 @@ internal class OpenSearchService : IOpenSearchService
 
         if (response.ApiCall?.Success != true || response.Items == null)
         {
-            throw new AppException("删除商品索引文档失败: " + Describe(response, AdminTimeout), 2001);
+            throw new AppException("删除商品索引文档失败: " + response.DebugInformation, 2001);
         }
 
         // 文档本来就不存在（404 not_found）不算错误；其余单条失败都要抛出，
@@ -517,7 +516,7 @@ internal class OpenSearchService : IOpenSearchService
             // 没有 HTTP 状态码说明请求没有到达节点（连接被拒绝、超时、地址错误等）。
             if (health.ApiCall?.HttpStatusCode == null)
             {
-                status.Message = $"无法连接搜索节点 {_nodeUrl}: {TransportFailure(health, QueryTimeout)}";
+                status.Message = $"无法连接搜索节点 {_nodeUrl}: {health.OriginalException?.GetBaseException().Message}";
                 return Finish(status, stopwatch);
             }
 
@@ -668,45 +667,4 @@ internal class OpenSearchService : IOpenSearchService
     /// </summary>
     private static bool IsError(IResponse response, string errorType) =>
         string.Equals(response.ServerError?.Error?.Type, errorType, StringComparison.Ordinal);
-
-    /// <summary>
-    /// 请求没有到达节点时的根本原因（例如 Connection refused、超时），取审计记录中最后一个异常的最内层消息；
-    /// 客户端自身的 OriginalException 往往只说明"产品检查失败"。
-    /// </summary>
-    private static string TransportFailure(IResponse response, TimeSpan timeout)
-    {
-        var exception = response.ApiCall?.AuditTrail?.LastOrDefault(a => a.Exception != null)?.Exception
-                        ?? response.OriginalException;
-        if (exception == null)
-        {
-            return "无响应";
-        }
-
-        // 超时时异常链中带有 TimeoutException / TaskCanceledException，最内层只是 "Operation canceled"。
-        for (var inner = exception; inner != null; inner = inner.InnerException)
-        {
-            if (inner is TimeoutException or OperationCanceledException)
-            {
-                return $"请求超时（{timeout.TotalSeconds}秒）";
-            }
-        }
-
-        return exception.GetBaseException().Message;
-    }
-
-    /// <summary>
-    /// 简短的失败原因（不含请求体），用于批量请求。
-    /// </summary>
-    private static string Describe(IResponse response, TimeSpan timeout)
-    {
-        if (response.ApiCall?.HttpStatusCode is not int statusCode)
-        {
-            return $"无法连接搜索节点: {TransportFailure(response, timeout)}";
-        }
-
-        var error = response.ServerError?.Error;
-        return error != null
-            ? $"HTTP {statusCode} {error.Type}: {error.Reason}"
-            : $"HTTP {statusCode}: {response.OriginalException?.Message}";
-    }
 }

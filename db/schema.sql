@@ -1,5 +1,5 @@
 -- Schema of every table the program maps (column names as the entity attributes give them).
--- The user store/store is created by db/start-mariadb.sh.
+-- The user store/store is created by start.sh.
 -- Databases: store (DefaultConnection, CYDARIOConnection, CloudProductConnection), wxxd, norlelor.
 CREATE DATABASE IF NOT EXISTS store DEFAULT CHARACTER SET utf8mb4;
 CREATE DATABASE IF NOT EXISTS wxxd DEFAULT CHARACTER SET utf8mb4;

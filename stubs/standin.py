@@ -27,8 +27,8 @@ class StandinHandler(BaseHTTPRequestHandler):
             data += self.rfile.read(size)
             self.rfile.readline()
 
-    def reply(self, status, payload, headers=(), indent=None):
-        data = b"" if payload is None else json.dumps(payload, ensure_ascii=False, indent=indent).encode()
+    def reply(self, status, payload, headers=()):
+        data = b"" if payload is None else json.dumps(payload, ensure_ascii=False).encode()
         self.send_response(status)
         for name, value in headers:
             self.send_header(name, value)

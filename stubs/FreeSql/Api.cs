@@ -49,7 +49,7 @@ namespace FreeSql
         ISelect<T1> OrderByDescending<TMember>(Expression<Func<T1, TMember>> column);
         ISelect<T1> Limit(int limit);
         ISelect<T1> Distinct();
-        ISelect<T1> ForUpdate(bool noawait = false);
+        ISelect<T1> ForUpdate();
         T1 First();
         Task<T1> FirstAsync(CancellationToken cancellationToken = default);
         List<T1> ToList();
@@ -108,7 +108,7 @@ namespace FreeSql
     public interface IInsertOrUpdate<T1> where T1 : class
     {
         IInsertOrUpdate<T1> SetSource(T1 source);
-        /// <summary>A row whose key already exists is left as it is (INSERT IGNORE).</summary>
+        /// <summary>A row whose key already exists is left as it is (INSERT IGNORE, the only form run).</summary>
         IInsertOrUpdate<T1> IfExistsDoNothing();
         Task<int> ExecuteAffrowsAsync(CancellationToken cancellationToken = default);
     }
@@ -120,7 +120,6 @@ namespace FreeSql
         /// <summary>An IFreeSql whose every command runs in this unit's transaction.</summary>
         IFreeSql Orm { get; }
         void Commit();
-        void Rollback();
         IBaseRepository<TEntity> GetRepository<TEntity>() where TEntity : class;
     }
 

@@ -18,7 +18,6 @@ public class ColumnAttribute : Attribute
     public string? Name { get; set; }
     public bool IsPrimary { get; set; }
     public bool IsIdentity { get; set; }
-    public bool IsIgnore { get; set; }
     /// <summary>Schema hints only (DbType, StringLength, IsNullable): the schema is created elsewhere.</summary>
     public string? DbType { get; set; }
     public int StringLength { get; set; }

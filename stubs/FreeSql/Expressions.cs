@@ -105,11 +105,7 @@ internal sealed class ExprSql
             throw new NotSupportedException($"FreeSql stand-in cannot translate {call} to SQL (only a client-side collection may hold the values).");
         var column = Value(item);
         var values = ((IEnumerable?)Evaluate(source) ?? Array.Empty<object>()).Cast<object?>().ToList();
-        var parts = new List<string>();
-        var present = values.Where(v => v is not null).ToList();
-        if (present.Count > 0) parts.Add($"{column} IN ({string.Join(", ", present.Select(v => _ps.Add(v)))})");
-        if (present.Count < values.Count) parts.Add($"{column} IS NULL");
-        return parts.Count switch { 0 => "1=0", 1 => parts[0], _ => $"({string.Join(" OR ", parts)})" };
+        return values.Count == 0 ? "1=0" : $"{column} IN ({string.Join(", ", values.Select(v => _ps.Add(v)))})";
     }
 
     /// <summary>C# 14 binds array.Contains(x) to MemoryExtensions.Contains(ReadOnlySpan&lt;T&gt;, T): take the array back.</summary>
@@ -148,22 +144,7 @@ internal sealed class ExprSql
 
     /// <summary>Client-side value of an expression that reads no lambda parameter.</summary>
     public static object? Evaluate(Expression e)
-    {
-        switch (e)
-        {
-            case ConstantExpression c: return c.Value;
-            case MemberExpression m when m.Expression is null || m.Expression is ConstantExpression || m.Expression is MemberExpression:
-                var target = m.Expression is null ? null : Evaluate(m.Expression);
-                if (target is null && m.Expression is not null) break;
-                return m.Member switch
-                {
-                    FieldInfo f => f.GetValue(target),
-                    PropertyInfo p => p.GetValue(target),
-                    _ => throw new NotSupportedException(m.ToString()),
-                };
-        }
-        return Expression.Lambda<Func<object?>>(Expression.Convert(e, typeof(object))).Compile(preferInterpretation: true)();
-    }
+        => Expression.Lambda<Func<object?>>(Expression.Convert(e, typeof(object))).Compile(preferInterpretation: true)();
 
     private sealed class ScopeFinder(ICollection<ParameterExpression> scope) : ExpressionVisitor
     {
@@ -190,7 +171,6 @@ internal sealed class ExprSql
 internal sealed class Projection : ExpressionVisitor
 {
     private static readonly MethodInfo FromDb = typeof(Values).GetMethod(nameof(Values.FromDb))!;
-    private static readonly MethodInfo Materialize = typeof(TableInfo).GetMethod(nameof(TableInfo.Materialize))!;
     private readonly Dictionary<ParameterExpression, (string Alias, TableInfo Table)> _scope = [];
     private readonly ParameterExpression _row = Expression.Parameter(typeof(object?[]), "row");
     private readonly Dictionary<string, int> _index = [];
@@ -230,15 +210,5 @@ internal sealed class Projection : ExpressionVisitor
         if (node.Object is ParameterExpression g && g == _group && node.Method.Name == "Count")
             return Leaf("COUNT(1)", node.Type);
         return base.VisitMethodCall(node);
-    }
-
-    /// <summary>A whole entity in the projection: select all of its columns and build it from them.</summary>
-    protected override Expression VisitParameter(ParameterExpression node)
-    {
-        if (node == _group) throw new NotSupportedException($"FreeSql stand-in cannot project {node} (only Key and Count() of a grouping).");
-        if (!_scope.TryGetValue(node, out var t)) return node;
-        var offset = Columns.Count;
-        Columns.AddRange(t.Table.Columns.Select(c => $"{t.Alias}.{c.Quoted}"));
-        return Expression.Convert(Expression.Call(Expression.Constant(t.Table), Materialize, _row, Expression.Constant(offset)), node.Type);
     }
 }

@@ -74,7 +74,6 @@ internal sealed class Mapping : ICodeFirst
         {
             if (p.GetIndexParameters().Length > 0 || p.GetGetMethod() == null || p.GetSetMethod() == null) continue;
             var col = p.GetCustomAttribute<ColumnAttribute>();
-            if (col?.IsIgnore == true) continue;
             columns.Add(new ColumnInfo
             {
                 Property = p,
@@ -102,10 +101,7 @@ internal static class Values
     {
         if (value is null) return DBNull.Value;
         if (value is Enum)
-        {
-            var target = mapType ?? Enum.GetUnderlyingType(value.GetType());
-            return target == typeof(string) ? value.ToString()! : Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-        }
+            return Convert.ChangeType(value, mapType ?? Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
         if (mapType != null && mapType != value.GetType())
             return Convert.ChangeType(value, mapType, CultureInfo.InvariantCulture);
         return value;
@@ -117,8 +113,7 @@ internal static class Values
         if (value is null || value is DBNull)
             return target.IsValueType && Nullable.GetUnderlyingType(target) == null ? Activator.CreateInstance(target) : null;
         if (type.IsInstanceOfType(value)) return value;
-        if (type.IsEnum)
-            return value is string s ? Enum.Parse(type, s) : Enum.ToObject(type, Convert.ToInt64(value, CultureInfo.InvariantCulture));
+        if (type.IsEnum) return Enum.ToObject(type, Convert.ToInt64(value, CultureInfo.InvariantCulture));
         if (type == typeof(bool)) return value is string b ? b is "1" or "true" or "True" : Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
         if (type == typeof(string)) return value is byte[] bytes ? System.Text.Encoding.UTF8.GetString(bytes) : Convert.ToString(value, CultureInfo.InvariantCulture);
         return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

@@ -185,7 +185,6 @@ internal sealed class UnitOfWork : IUnitOfWork
     public IBaseRepository<TEntity> GetRepository<TEntity>() where TEntity : class => new DefaultRepository<TEntity>(Orm);
 
     public void Commit() => End(commit: true, quiet: false);
-    public void Rollback() => End(commit: false, quiet: false);
     /// <summary>Rolls back whatever was not committed; never throws (it may run while an exception unwinds).</summary>
     public void Dispose() => End(commit: false, quiet: true);
 

@@ -66,7 +66,7 @@ internal sealed class Select<T1>(FreeSqlOrm orm) : ISelect<T1> where T1 : class
     public ISelect<T1> OrderByDescending<TMember>(Expression<Func<T1, TMember>> column) { _core.Orders.Add(_core.Value(column) + " DESC"); return this; }
     public ISelect<T1> Limit(int limit) { _core.Limit = limit; return this; }
     public ISelect<T1> Distinct() { _core.Distinct = true; return this; }
-    public ISelect<T1> ForUpdate(bool noawait = false) { _core.Lock = noawait ? " FOR UPDATE NOWAIT" : " FOR UPDATE"; return this; }
+    public ISelect<T1> ForUpdate() { _core.Lock = " FOR UPDATE"; return this; }
 
     public T1 First() => FirstCore(false, default).GetAwaiter().GetResult();
     public Task<T1> FirstAsync(CancellationToken cancellationToken = default) => FirstCore(true, cancellationToken);

@@ -37,22 +37,13 @@ internal static class Writes
         var columns = table.Columns.Where(c => !(fillIdentity && c == identity)).ToList();
         var ps = new SqlParams();
         var values = columns.Select(c => ps.Add(c.GetDbValue(entity))).ToList();
-        var sql = $"{(verb == Upsert ? "INSERT" : verb)} INTO {table.Quoted} ({string.Join(", ", columns.Select(c => c.Quoted))}) VALUES ({string.Join(", ", values)})";
-        if (verb == Upsert)
-        {
-            var updates = columns.Where(c => !c.IsPrimary && !c.IsIdentity).Select(c => $"{c.Quoted} = VALUES({c.Quoted})").ToList();
-            if (updates.Count == 0) updates.Add($"{columns[0].Quoted} = {columns[0].Quoted}");
-            sql += " ON DUPLICATE KEY UPDATE " + string.Join(", ", updates);
-        }
+        var sql = $"{verb} INTO {table.Quoted} ({string.Join(", ", columns.Select(c => c.Quoted))}) VALUES ({string.Join(", ", values)})";
         using var command = FreeSqlOrm.Command(connection, transaction, sql, ps);
         var affected = await FreeSqlOrm.NonQueryAsync(command, async, ct);
         if (fillIdentity && affected > 0)
             identity!.Property.SetValue(entity, Values.FromDb(command.LastInsertedId, identity.Property.PropertyType));
         return affected;
     }
-
-    /// <summary>Verb for INSERT ... ON DUPLICATE KEY UPDATE of the non-key columns.</summary>
-    public const string Upsert = "UPSERT";
 
     private static bool IsDefault(object? value)
         => value is null || (value.GetType().IsValueType && value.Equals(Activator.CreateInstance(value.GetType())));
@@ -150,11 +141,10 @@ internal sealed class Insert<T1>(FreeSqlOrm orm, T1 source) : IInsert<T1> where 
 internal sealed class InsertOrUpdate<T1>(FreeSqlOrm orm) : IInsertOrUpdate<T1> where T1 : class
 {
     private readonly List<T1> _sources = [];
-    private bool _doNothing;
 
     public IInsertOrUpdate<T1> SetSource(T1 source) { _sources.Add(source); return this; }
-    public IInsertOrUpdate<T1> IfExistsDoNothing() { _doNothing = true; return this; }
+    public IInsertOrUpdate<T1> IfExistsDoNothing() => this;
 
     public Task<int> ExecuteAffrowsAsync(CancellationToken cancellationToken = default)
-        => orm.InsertAsync(_sources, _doNothing ? "INSERT IGNORE" : Writes.Upsert, true, cancellationToken);
+        => orm.InsertAsync(_sources, "INSERT IGNORE", true, cancellationToken);
 }

@@ -12,7 +12,7 @@
 #            {"type": "text", "text": "..."}]}], "stream": false}
 #   -> {"id", "object": "chat.completion", "created", "model",
 #       "choices": [{"index": 0, "message": {"role": "assistant", "content": "[\"line 1\", ...]"},
-#                    "finish_reason": "stop"}], "usage": {...}}
+#                    "finish_reason": "stop"}]}
 #
 # The only key accepted is --api-key, else env MODEL_API_KEY, else "local-model-key".
 # OCR languages: chi_sim+eng when tesseract has chi_sim, else eng (see `tesseract --list-langs`).
@@ -36,8 +36,7 @@ from standin import StandinHandler, serve  # noqa: E402
 
 API_KEY = "local-model-key"
 LANGS = "eng"
-EXTENSIONS = {"image/jpeg": ".jpg", "image/jpg": ".jpg", "image/png": ".png", "image/webp": ".webp",
-              "image/gif": ".gif", "image/bmp": ".bmp", "image/tiff": ".tif"}
+EXTENSIONS = {"image/jpeg": ".jpg", "image/png": ".png", "image/webp": ".webp"}  # what the caller detects
 DATA_URL = re.compile(r"data:([\w.+-]+/[\w.+-]+)?((?:;[^,;]*)*?);base64,(.*)", re.S)
 
 
@@ -84,7 +83,7 @@ def images_of(messages):
 def recognize(media_type, data):
     """Non-empty text lines that tesseract reads in one image, top to bottom."""
     with tempfile.TemporaryDirectory(prefix="model-endpoint-") as folder:
-        path = os.path.join(folder, "image" + EXTENSIONS.get(media_type.lower(), ".img"))
+        path = os.path.join(folder, "image" + EXTENSIONS.get(media_type, ".img"))
         with open(path, "wb") as f:
             f.write(data)
         try:
@@ -115,14 +114,9 @@ def complete(request):
         raise ApiError(400, "This stand-in only does OCR: send at least one image_url part.", code="missing_image")
     lines = [line for media_type, data in images for line in recognize(media_type, data)]
     content = json.dumps(lines, ensure_ascii=False)
-    prompt_chars = sum(len(json.dumps(m, ensure_ascii=False)) for m in messages)
-    usage = {"prompt_tokens": prompt_chars // 4, "completion_tokens": len(content) // 2}  # rough estimates
-    usage["total_tokens"] = usage["prompt_tokens"] + usage["completion_tokens"]
     return {"id": "chatcmpl-" + uuid.uuid4().hex, "object": "chat.completion", "created": int(time.time()),
-            "model": model, "system_fingerprint": None,
-            "choices": [{"index": 0, "message": {"role": "assistant", "content": content},
-                         "finish_reason": "stop", "logprobs": None}],
-            "usage": usage}
+            "model": model,
+            "choices": [{"index": 0, "message": {"role": "assistant", "content": content}, "finish_reason": "stop"}]}
 
 
 class Handler(StandinHandler):
@@ -145,9 +139,6 @@ class Handler(StandinHandler):
             self.reply(200, complete(request))
         except ApiError as e:
             self.reply(e.status, e.body())
-
-    def do_GET(self):
-        self.reply(405, ApiError(405, "Use POST /chat/completions.").body())
 
 
 def main():

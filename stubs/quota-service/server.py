@@ -9,8 +9,8 @@
 #   POST /wxxd_user/UseImageAnalysisQuota?token=<key>&username=<name>
 #        -> {"Code": 200, "Msg": "操作成功", "Data": <remaining quota>} after taking one unit, or
 #           {"Code": 2001, "Msg": "图片解析额度不足", "Data": 0} when the quota is 0 (nothing taken).
-#   Both answer HTTP 200 with a business code: 401 for a wrong token, 1001 for an empty username
-#   (Data 0 then, so the caller's ApiResult<int> still parses).
+#   Both answer HTTP 200 with a business code: 401 for a wrong token (Data 0 then, so the caller's
+#   ApiResult<int> still parses).
 #   Property names are PascalCase because the caller reads the Use answer case-sensitively.
 #   The token is --api-key, else env QUOTA_API_KEY, else "local-quota-key".
 #
@@ -42,9 +42,7 @@ def result(code, msg, data=None):
 def quota_call(action, params):
     if params.get("token") != API_KEY:
         return result(401, "token 无效", 0)
-    user = (params.get("username") or "").strip()
-    if not user:
-        return result(1001, "用户名不能为空", 0)
+    user = params.get("username")
     with LOCK:
         left = QUOTAS.get(user, 0)
         if action == "GetUserImageAnalysisQuota":
@@ -86,9 +84,6 @@ class Handler(StandinHandler):
                 return self.reply(400, result(1001, "请求体不是有效的 JSON"))
             return self.reply(200, grant(body))
         self.reply(404, result(404, f"未找到 {url.path}"))
-
-    def do_GET(self):
-        self.reply(405, result(405, "请使用 POST"))
 
 
 def main():

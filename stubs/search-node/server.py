@@ -6,8 +6,9 @@
 #
 # What it does for real:
 #   - GET / root info, and the `X-elastic-product: Elasticsearch` header on every response (the
-#     client's product check); GET /_cluster/health computed from the indices.
-#   - Indices: PUT /{index} (settings and explicit mappings stored as given; only the standard
+#     client's product check); GET /_cluster/health computed from the indices (0 replicas, as the
+#     callers create them).
+#   - Indices: PUT /{index} (flat index.* settings and explicit mappings stored as given; only the standard
 #     analyzer is implemented, so any other, e.g. the IK plug-in's ik_max_word / ik_smart, is refused
 #     with 400 like a node without that plug-in), HEAD, GET, DELETE, POST _refresh.
 #   - Documents: PUT _doc/{id}, POST _update/{id} (partial `doc` merged into the stored one),
@@ -15,12 +16,12 @@
 #     callers' documents are flat). There is no automatic index creation or dynamic mapping: a write
 #     to a missing index gets index_not_found_exception (the callers create the index first).
 #   - Every write is searchable at once, so ?refresh and _refresh have nothing left to do.
-#   - Queries: bool (must, filter, must_not), term, range (gt/gte/lt/lte), match (operator or/and),
-#     exists; values compared by their mapped type (numbers, boolean, date, keyword, text tokens).
+#   - Queries: bool (must, filter, must_not), term, range (gte/lte), match (operator or/and),
+#     exists; values compared as the documents hold them, dates as instants.
 #     Text is analysed like the standard analyzer (lowercase, split on non-word characters, every CJK
-#     ideograph a token of its own) and scored with BM25. Sort on fields and _score with order and
-#     missing; from/size within the 10000 result window; track_total_hits.
-#   Anything else (other queries, search keys, bulk actions, paths) is answered with 400, not ignored.
+#     ideograph a token of its own) and scored with BM25. Sort on fields and _score by order (a
+#     missing value last); from/size within the 10000 result window; the exact total.
+#   Other requests are not implemented: the client never sends them.
 #
 # Usage: python3 server.py [--host 127.0.0.1] [--port 9200]
 import argparse
@@ -31,7 +32,7 @@ import os
 import re
 import sys
 import threading
-from urllib.parse import parse_qs, unquote, urlsplit
+from urllib.parse import unquote, urlsplit
 
 sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
 from standin import StandinHandler, serve  # noqa: E402
@@ -51,10 +52,6 @@ class EsError(Exception):
         return {"error": {"root_cause": self.root_cause, **self.error}, "status": self.status}
 
 
-def bad_request(reason, type_="illegal_argument_exception"):
-    return EsError(400, type_, reason)
-
-
 def index_not_found(name):
     return EsError(404, "index_not_found_exception", f"no such index [{name}]", **{
         "resource.type": "index_or_alias", "resource.id": name, "index_uuid": "_na_", "index": name})
@@ -63,7 +60,6 @@ def index_not_found(name):
 # --- Analysis and field values ---------------------------------------------------------------
 CJK = "\u3040-\u309f\u3400-\u4dbf\u4e00-\u9fff\uf900-\ufaff\U00020000-\U0002fa1f"  # Han + Hiragana
 STANDARD_TOKEN = re.compile(rf"[{CJK}]|(?:(?![{CJK}])\w)+")
-NUMBER_TYPES = {"long", "integer", "short", "byte", "double", "float", "half_float", "scaled_float"}
 
 
 def analyze(text):
@@ -71,9 +67,7 @@ def analyze(text):
 
 
 def parse_date(value):
-    """Epoch milliseconds of epoch millis or ISO 8601 text (no offset means UTC)."""
-    if isinstance(value, (int, float)) and not isinstance(value, bool):
-        return int(value)
+    """Epoch milliseconds of ISO 8601 text (no offset means UTC)."""
     text = re.sub(r"(\.\d{6})\d+", r"\1", str(value).strip().replace("Z", "+00:00"))
     moment = datetime.datetime.fromisoformat(text)
     if moment.tzinfo is None:
@@ -82,20 +76,8 @@ def parse_date(value):
 
 
 def coerce(ftype, value):
-    """The comparable form of a value of a field of type `ftype`; ValueError when it does not fit."""
-    if isinstance(value, (dict, list)):
-        raise ValueError(value)
-    if ftype in NUMBER_TYPES:
-        if isinstance(value, bool):
-            raise ValueError(value)
-        return float(value) if isinstance(value, str) else value
-    if ftype == "boolean":
-        if value in (True, False, "true", "false"):
-            return value in (True, "true")
-        raise ValueError(value)
-    if ftype == "date":
-        return parse_date(value)
-    return value if isinstance(value, str) else json.dumps(value)
+    """The comparable form of a value of a field of type `ftype` (dates as epoch milliseconds)."""
+    return parse_date(value) if ftype == "date" else value
 
 
 class Index:
@@ -107,26 +89,12 @@ class Index:
         return self.mappings.get("properties", {}).get(field, {}).get("type")
 
     def values(self, source, field):
-        """The comparable values of a mapped field in a document; values that do not fit are skipped."""
-        ftype, raw = self.field_type(field), source.get(field)
-        out = []
-        for value in raw if isinstance(raw, list) else [raw]:
-            try:
-                if value is not None and ftype is not None:
-                    out.append(coerce(ftype, value))
-            except (ValueError, TypeError, OverflowError):
-                pass
-        return out
+        """The comparable value of a mapped field in a document, as a list of one, or empty when absent."""
+        value = source.get(field)
+        return [] if value is None else [coerce(self.field_type(field), value)]
 
     def tokens(self, source, field):
         return [t for v in self.values(source, field) for t in analyze(v)]
-
-    def query_value(self, field, value):
-        try:
-            return coerce(self.field_type(field), value)
-        except (ValueError, TypeError, OverflowError):
-            raise EsError(400, "query_shard_exception", f"failed to create query: For input string: "
-                          f"\"{value}\" on field [{field}] of type [{self.field_type(field)}]", index=self.name)
 
     def bm25(self, field, k1=1.2, b=0.75):
         """A scorer (source, term) -> BM25 score, with the field's statistics over the whole index."""
@@ -148,57 +116,35 @@ class Index:
 
 
 # --- Queries: each compiles to a function source -> score, or None when it does not match -------
-def one_field(body, kind, key):
-    """(field, parameters) of {"field": {...}} or {"field": value}."""
-    if not isinstance(body, dict) or len(body) != 1:
-        raise bad_request(f"[{kind}] query malformed, expected exactly one field", "parsing_exception")
-    field, spec = next(iter(body.items()))
-    return field, spec if isinstance(spec, dict) else {key: spec}
-
-
 def q_bool(body, ix):
-    unknown = set(body) - {"must", "filter", "must_not"}
-    if unknown:
-        raise bad_request(f"[bool] [{sorted(unknown)[0]}] is not supported by this stand-in", "parsing_exception")
     clauses = {k: v if isinstance(v, list) else [v] for k, v in body.items()}
     must, filters, must_not = ([compile_query(c, ix) for c in clauses.get(k, [])]
                                for k in ("must", "filter", "must_not"))
-    plain = not (must or filters or must_not)  # an empty bool matches everything, like match_all
 
     def run(source):
         if any(c(source) is None for c in filters) or any(c(source) is not None for c in must_not):
             return None
         scores = [c(source) for c in must]
-        return None if None in scores else (1.0 if plain else sum(scores))
+        return None if None in scores else sum(scores)
     return run
 
 
 def q_term(body, ix):
-    field, params = one_field(body, "term", "value")
-    wanted = ix.query_value(field, params.get("value"))
-    if ix.field_type(field) == "text":
-        return lambda source: 1.0 if wanted in ix.tokens(source, field) else None
+    field, params = next(iter(body.items()))
+    wanted = coerce(ix.field_type(field), params.get("value"))
     return lambda source: 1.0 if wanted in ix.values(source, field) else None
 
 
 def q_range(body, ix):
-    field, params = one_field(body, "range", "gte")
-    ops = {"gt": float.__gt__, "gte": float.__ge__, "lt": float.__lt__, "lte": float.__le__}
-    unknown = set(params) - set(ops)
-    if unknown or ix.field_type(field) not in NUMBER_TYPES | {"date"}:
-        raise bad_request("[range] is supported by this stand-in on number and date fields with gt, gte, lt and lte "
-                          "only", "parsing_exception")
-    bounds = [(ops[k], float(ix.query_value(field, v))) for k, v in params.items() if v is not None]
+    field, params = next(iter(body.items()))
+    ops = {"gte": float.__ge__, "lte": float.__le__}
+    bounds = [(ops[k], float(v)) for k, v in params.items()]
     return lambda source: 1.0 if any(all(op(float(v), bound) for op, bound in bounds)
                                      for v in ix.values(source, field)) else None
 
 
 def q_match(body, ix):
-    field, params = one_field(body, "match", "query")
-    unknown = set(params) - {"query", "operator"}
-    if unknown or ix.field_type(field) != "text":
-        raise bad_request(f"[match] is supported by this stand-in on text fields with query and operator only",
-                          "parsing_exception")
+    field, params = next(iter(body.items()))
     terms = list(dict.fromkeys(analyze(str(params.get("query", "")))))
     need = len(terms) if str(params.get("operator", "or")).lower() == "and" else 1
     score = ix.bm25(field)
@@ -221,81 +167,45 @@ QUERIES = {"bool": q_bool, "term": q_term, "range": q_range, "match": q_match, "
 def compile_query(query, ix):
     if query is None:
         return lambda source: 1.0  # no query: match_all
-    if not isinstance(query, dict) or len(query) != 1:
-        raise bad_request("[_na] query malformed, must hold exactly one query", "parsing_exception")
     kind, body = next(iter(query.items()))
-    if kind not in QUERIES:
-        raise bad_request(f"unknown query [{kind}] (not supported by this stand-in)", "parsing_exception")
     return QUERIES[kind](body, ix)
 
 
 # --- Search ----------------------------------------------------------------------------------
 def parse_sort(spec):
-    """[(field, order, missing)] from [{"field": {"order": ..., "missing": ...}}] or plain names."""
-    out = []
-    for item in spec if isinstance(spec, list) else [spec]:
-        field, opts = (item, {}) if isinstance(item, str) else next(iter(item.items()))
-        opts = {"order": opts} if isinstance(opts, str) else opts
-        order = str(opts.get("order", "desc" if field == "_score" else "asc")).lower()
-        if order not in ("asc", "desc"):
-            raise bad_request(f"Unknown SortOrder [{order}]")
-        missing = opts.get("missing", "_last")
-        if missing not in ("_first", "_last"):
-            raise bad_request(f"sort [missing] [{missing}] is not supported by this stand-in")
-        out.append((field, order, missing))
-    return out
+    """[(field, order)] from [{"field": {"order": ...}}]."""
+    return [(field, opts["order"]) for item in spec for field, opts in item.items()]
 
 
 def sort_values(ix, source, score, sorts):
-    """The sort key of a hit: its score, or per field the lowest (asc) or highest (desc) value, or None."""
-    keys = []
-    for field, order, _ in sorts:
-        values = [score] if field == "_score" else ix.values(source, field)
-        keys.append((min if order == "asc" else max)(values) if values else None)
-    return keys
+    """The sort key of a hit: per sort its score or the field's value, or None."""
+    return [score if field == "_score" else next(iter(ix.values(source, field)), None) for field, _ in sorts]
 
 
 def sort_hits(hits, sorts):
     """hits: [(keys, id, source, score)] in write order; each stable pass keeps that order for ties."""
-    for n, (field, order, missing) in reversed(list(enumerate(sorts))):
+    for n, (field, order) in reversed(list(enumerate(sorts))):
         present = sorted((h for h in hits if h[0][n] is not None), key=lambda h: h[0][n], reverse=order == "desc")
-        absent = [h for h in hits if h[0][n] is None]  # _first / _last hold for both orders
-        hits[:] = absent + present if missing == "_first" else present + absent
-
-
-SEARCH_KEYS = {"query", "from", "size", "sort", "track_total_hits"}
+        hits[:] = present + [h for h in hits if h[0][n] is None]  # a missing value sorts last in both orders
 
 
 def search(ix, body):
-    unknown = set(body) - SEARCH_KEYS
-    if unknown:
-        raise bad_request(f"[{sorted(unknown)[0]}] is not supported by this search stand-in")
     from_, size = int(body.get("from", 0)), int(body.get("size", 10))
-    if from_ < 0 or size < 0:
-        raise bad_request("[from] and [size] cannot be negative")
     if from_ + size > 10000:
         raise EsError(400, "search_phase_execution_exception", "all shards failed", root_cause=[{
             "type": "illegal_argument_exception", "reason": f"Result window is too large, from + size must be less "
             f"than or equal to: [10000] but was [{from_ + size}]."}])
-    sorts = parse_sort(body["sort"]) if body.get("sort") else [("_score", "desc", "_last")]
-    for field, _, _ in sorts:
-        if field != "_score" and ix.field_type(field) is None:
-            raise EsError(400, "search_phase_execution_exception", "all shards failed", root_cause=[{
-                "type": "query_shard_exception", "reason": f"No mapping found for [{field}] in order to sort on"}])
+    sorts = parse_sort(body["sort"]) if body.get("sort") else [("_score", "desc")]
     match = compile_query(body.get("query"), ix)
     hits = [(sort_values(ix, s, score, sorts), i, s, score) for i, s in ix.docs.items()
             if (score := match(s)) is not None]
     sort_hits(hits, sorts)
-    scored = any(f == "_score" for f, _, _ in sorts)
+    scored = any(f == "_score" for f, _ in sorts)
     page = [{"_index": ix.name, "_type": "_doc", "_id": i, "_score": score if scored else None, "_source": s,
              **({"sort": keys} if body.get("sort") else {})}
             for keys, i, s, score in hits[from_:from_ + size]]
-    track = body.get("track_total_hits", 10000)
-    limit = len(hits) if track is True else int(track) if track is not False else None
-    total = {} if limit is None else {"total": {"value": min(len(hits), limit),
-                                                "relation": "eq" if len(hits) <= limit else "gte"}}
     return {"took": 0, "timed_out": False, "_shards": {"total": 1, "successful": 1, "skipped": 0, "failed": 0},
-            "hits": {**total, "max_score": max((h[3] for h in hits), default=None) if scored else None,
+            "hits": {"total": {"value": len(hits), "relation": "eq"}, "max_score": max((h[3] for h in hits), default=None) if scored else None,
                      "hits": page}}
 
 
@@ -325,16 +235,7 @@ class Node:
     def create_index(self, name, body):
         if name in self.indices:
             raise EsError(400, "resource_already_exists_exception", f"index [{name}] already exists", index=name)
-        unknown = set(body) - {"settings", "mappings"}
-        if unknown:
-            raise bad_request(f"[{sorted(unknown)[0]}] is not supported by this stand-in", "parse_exception")
-        settings = {}
-        for key, value in (body.get("settings") or {}).items():  # "index.x": 1 and {"index": {"x": 1}} alike
-            for sub, v in (value.items() if isinstance(value, dict) else [(None, value)]):
-                name_ = ".".join(p for p in (key, sub) if p).removeprefix("index.")
-                settings[name_] = json.dumps(v) if isinstance(v, bool) else str(v)
-        settings.setdefault("number_of_shards", "1")
-        settings.setdefault("number_of_replicas", "1")
+        settings = {key.removeprefix("index."): str(v) for key, v in body["settings"].items()}
         mappings = body.get("mappings") or {}
         for field, entry in mappings.get("properties", {}).items():
             for key in ("analyzer", "search_analyzer"):
@@ -348,18 +249,14 @@ class Node:
 
     def health(self):
         shards = sum(int(i.settings["index"]["number_of_shards"]) for i in self.indices.values())
-        unassigned = sum(int(i.settings["index"]["number_of_shards"]) * int(i.settings["index"]["number_of_replicas"])
-                         for i in self.indices.values())  # one node: replicas are never assigned
-        return {"cluster_name": CLUSTER_NAME, "status": "yellow" if unassigned else "green", "timed_out": False,
+        return {"cluster_name": CLUSTER_NAME, "status": "green", "timed_out": False,
                 "number_of_nodes": 1, "number_of_data_nodes": 1, "active_primary_shards": shards,
                 "active_shards": shards, "relocating_shards": 0, "initializing_shards": 0,
-                "unassigned_shards": unassigned, "delayed_unassigned_shards": 0, "number_of_pending_tasks": 0,
+                "unassigned_shards": 0, "delayed_unassigned_shards": 0, "number_of_pending_tasks": 0,
                 "number_of_in_flight_fetch": 0, "task_max_waiting_in_queue_millis": 0,
-                "active_shards_percent_as_number": 100.0 * shards / (shards + unassigned) if unassigned else 100.0}
+                "active_shards_percent_as_number": 100.0}
 
     def index_doc(self, ix, doc_id, source):
-        if not isinstance(source, dict):
-            raise EsError(400, "mapper_parsing_exception", "failed to parse, document is empty or not an object")
         existed = ix.docs.pop(doc_id, None) is not None
         ix.docs[doc_id] = source
         return (200, "updated") if existed else (201, "created")
@@ -368,19 +265,11 @@ class Node:
         lines = [line for line in raw.decode("utf-8-sig").split("\n") if line.strip()]
         items, errors, i = [], False, 0
         while i < len(lines):
-            meta = json.loads(lines[i])
-            action, opts = next(iter(meta.items())) if isinstance(meta, dict) and len(meta) == 1 else (None, None)
-            if action not in ("index", "delete") or not isinstance(opts, dict):
-                raise bad_request(f"Malformed action/metadata line [{i + 1}]: only [index] and [delete] actions "
-                                  "are supported by this stand-in")
-            name, doc_id = opts.get("_index") or default_index, str(opts.get("_id", ""))
-            if action == "index" and i + 1 == len(lines):
-                raise bad_request(f"Malformed action/metadata line [{i + 1}]: [index] without a source line")
+            action, opts = next(iter(json.loads(lines[i]).items()))  # index or delete
+            name, doc_id = opts.get("_index") or default_index, str(opts["_id"])
             source = json.loads(lines[i + 1]) if action == "index" else None
             i += 2 if action == "index" else 1
             try:
-                if not doc_id:
-                    raise EsError(400, "action_request_validation_exception", "Validation Failed: 1: id is missing;")
                 ix = self.get(name)
                 if action == "index":
                     status, result = self.index_doc(ix, doc_id, source)
@@ -432,14 +321,12 @@ class Node:
                 return status, doc_result(ix.name, parts[2], result)
             if route == ("POST", "{}", "_update", "{}"):
                 update = body()
-                if set(update) != {"doc"}:
-                    raise bad_request("only a partial [doc] update is supported by this stand-in")
                 if parts[2] not in ix.docs:
                     raise EsError(404, "document_missing_exception", f"[_doc][{parts[2]}]: document missing",
                                   index=ix.name)
                 self.index_doc(ix, parts[2], merge(ix.docs[parts[2]], update["doc"]))
                 return 200, doc_result(ix.name, parts[2], "updated")
-            raise bad_request(f"no handler found for uri [{path}] and method [{method}]")
+            raise EsError(400, "illegal_argument_exception", f"no handler found for uri [{path}] and method [{method}]")
 
 
 # --- HTTP ---------------------------------------------------------------------------------------
@@ -452,18 +339,14 @@ class Handler(StandinHandler):
 
     def handle_any(self):
         url = urlsplit(self.path)
-        params = {k: v[-1] for k, v in parse_qs(url.query, keep_blank_values=True).items()}
         raw = self.read_body()
         try:
             status, payload = NODE.handle(self.command, url.path, raw)
         except EsError as e:
             status, payload = e.status, e.body()
-        except json.JSONDecodeError as e:  # a body that is not JSON
-            status, payload = 400, EsError(400, "parsing_exception", f"Failed to parse request body: {e}").body()
         except Exception as e:  # a bug in the stand-in: answer it like a node would answer a failure
             status, payload = 500, EsError(500, "exception", f"{type(e).__name__}: {e}").body()
-        pretty = params.get("pretty", "false") != "false"
-        self.reply(status, payload, [("X-elastic-product", "Elasticsearch")], indent=2 if pretty else None)
+        self.reply(status, payload, [("X-elastic-product", "Elasticsearch")])
 
     do_GET = do_HEAD = do_PUT = do_POST = do_DELETE = handle_any
 

@@ -103,11 +103,15 @@ public class FrameworkTests(SharedHost host)
         Assert.Equal($"hello{Environment.NewLine}world{Environment.NewLine}", result.Data);
         Assert.False(WinCmdHelper.ExcuteDosCommand("echo oops >&2", Path.GetTempPath(), isWaitForExit: true).Success);
 
-        using var sleeper = Process.Start("sleep", "60");
-        var file = sleeper.MainModule!.FileName;
-        Assert.True(WinCmdHelper.CheckProcessExists("sleep", file));
-        Assert.False(WinCmdHelper.CheckProcessExists("sleep", "/no/such/sleep"));
-        Assert.True(WinCmdHelper.KillProcessExists("sleep", file));
+        // A copy of sleep under a name and path only this test uses, so no other process is ended.
+        var name = $"nap{Environment.ProcessId}";
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+        System.IO.File.Copy("/bin/sleep", file);
+        System.IO.File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var sleeper = Process.Start(file, "60");
+        Assert.True(WinCmdHelper.CheckProcessExists(name, file));
+        Assert.False(WinCmdHelper.CheckProcessExists(name, "/no/such/sleep"));
+        Assert.True(WinCmdHelper.KillProcessExists(name, file));
         Assert.True(sleeper.WaitForExit(5000));
     }
 

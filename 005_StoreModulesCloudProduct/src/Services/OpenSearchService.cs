@@ -260,12 +260,8 @@ internal class OpenSearchService : IOpenSearchService
 
     public async Task<long[]> BulkIndexGoodsAsync(IEnumerable<GoodsSearchDocument> documents)
     {
-        // 空文档和 ID 无效的文档直接丢弃；同一 ID 出现多次时只保留最后一条，与覆盖写入的结果一致。
-        var docs = documents?
-            .Where(x => x != null && x.Id > 0)
-            .GroupBy(x => x.Id)
-            .Select(g => g.Last())
-            .ToList() ?? [];
+        // 空文档和 ID 无效的文档直接丢弃。
+        var docs = documents?.Where(x => x != null && x.Id > 0).ToList() ?? [];
         if (docs.Count == 0) return [];
 
         await CreateIndexAsync();
@@ -283,24 +279,12 @@ internal class OpenSearchService : IOpenSearchService
         }
 
         var indexedIds = new List<long>(docs.Count);
-        var failures = new List<string>();
         foreach (var item in response.Items)
         {
-            var succeeded = item.Error == null && item.Status is 200 or 201;
-            if (succeeded && long.TryParse(item.Id, out var id))
+            if (item.Error == null && item.Status is 200 or 201 && long.TryParse(item.Id, out var id))
             {
                 indexedIds.Add(id);
             }
-            else
-            {
-                failures.Add($"{item.Id}({item.Status} {item.Error?.Type}: {item.Error?.Reason})");
-            }
-        }
-
-        if (failures.Count > 0)
-        {
-            _logger.LogWarning("批量写入商品索引 [{Index}]：{Failed}/{Total} 条失败，例如 {Samples}",
-                _indexName, failures.Count, docs.Count, string.Join("; ", failures.Take(5)));
         }
 
         return indexedIds.Distinct().ToArray();
@@ -471,7 +455,7 @@ internal class OpenSearchService : IOpenSearchService
 
     /// <summary>
     /// 排序字段：sortBy 指定价格或销量排序时以它为准；为 Relevance（现有调用方都传这个值）时，
-    /// 请求的 SortBy 为 MinPrice 或 SoldQuantity（也接受索引字段名 min_price、sold_quantity）则按 SortOrder 排序，
+    /// 请求的 SortBy 为 MinPrice 或 SoldQuantity 则按 SortOrder 排序，
     /// 其他值（包括默认的 CreatedTime，索引中没有该字段）按相关度排序。
     /// </summary>
     private static (Expression<Func<GoodsSearchDocument, object>>? Field, bool Ascending) ResolveSort(
@@ -491,8 +475,8 @@ internal class OpenSearchService : IOpenSearchService
         var ascending = string.Equals(request.SortOrder?.Trim(), "asc", StringComparison.OrdinalIgnoreCase);
         return request.SortBy?.Trim().ToLowerInvariant() switch
         {
-            "minprice" or "min_price" => (x => x.MinPrice!, ascending),
-            "soldquantity" or "sold_quantity" => (x => x.SoldQuantity, ascending),
+            "minprice" => (x => x.MinPrice!, ascending),
+            "soldquantity" => (x => x.SoldQuantity, ascending),
             _ => (null, false)
         };
     }

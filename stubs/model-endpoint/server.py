@@ -20,7 +20,6 @@
 # Usage: python3 server.py [--host 127.0.0.1] [--port 18081] [--api-key KEY]
 import argparse
 import base64
-import binascii
 import json
 import os
 import re
@@ -37,7 +36,7 @@ from standin import StandinHandler, serve  # noqa: E402
 API_KEY = "local-model-key"
 LANGS = "eng"
 EXTENSIONS = {"image/jpeg": ".jpg", "image/png": ".png", "image/webp": ".webp"}  # what the caller detects
-DATA_URL = re.compile(r"data:([\w.+-]+/[\w.+-]+)?((?:;[^,;]*)*?);base64,(.*)", re.S)
+DATA_URL = re.compile(r"data:([\w.+-]+/[\w.+-]+);base64,(.*)", re.S)
 
 
 class ApiError(Exception):
@@ -59,31 +58,16 @@ def ocr_languages():
 
 
 def images_of(messages):
-    """(media type, bytes) of every image_url part of the messages, in order."""
-    images = []
-    for message in messages:
-        content = message.get("content") if isinstance(message, dict) else None
-        for part in content if isinstance(content, list) else []:
-            if not isinstance(part, dict) or part.get("type") != "image_url":
-                continue
-            image_url = part.get("image_url")
-            url = image_url.get("url") if isinstance(image_url, dict) else image_url
-            m = DATA_URL.fullmatch(url or "")
-            if not m:
-                raise ApiError(400, "This stand-in only reads images given as base64 data URLs "
-                                    "(data:<media type>;base64,...).", code="invalid_image_url")
-            try:
-                data = base64.b64decode(m.group(3), validate=True)
-            except (binascii.Error, ValueError):
-                raise ApiError(400, "The image data URL does not hold valid base64.", code="invalid_image_url")
-            images.append((m.group(1) or "application/octet-stream", data))
-    return images
+    """(media type, bytes) of every image_url part (a base64 data URL) of the messages, in order."""
+    urls = [part["image_url"]["url"] for message in messages for part in message["content"]
+            if part["type"] == "image_url"]
+    return [(m.group(1), base64.b64decode(m.group(2))) for m in (DATA_URL.fullmatch(url) for url in urls)]
 
 
 def recognize(media_type, data):
     """Non-empty text lines that tesseract reads in one image, top to bottom."""
     with tempfile.TemporaryDirectory(prefix="model-endpoint-") as folder:
-        path = os.path.join(folder, "image" + EXTENSIONS.get(media_type, ".img"))
+        path = os.path.join(folder, "image" + EXTENSIONS[media_type])
         with open(path, "wb") as f:
             f.write(data)
         try:
@@ -100,18 +84,7 @@ def recognize(media_type, data):
 
 
 def complete(request):
-    if not isinstance(request, dict):
-        raise ApiError(400, "The request body must be a JSON object.")
-    model, messages = request.get("model"), request.get("messages")
-    if not isinstance(model, str) or not model:
-        raise ApiError(400, "you must provide a model parameter", code="missing_model")
-    if not isinstance(messages, list) or not messages:
-        raise ApiError(400, "messages must be a non-empty array", code="invalid_messages")
-    if request.get("stream"):
-        raise ApiError(400, "stream=true is not supported by this stand-in.", code="unsupported_stream")
-    images = images_of(messages)
-    if not images:
-        raise ApiError(400, "This stand-in only does OCR: send at least one image_url part.", code="missing_image")
+    model, images = request["model"], images_of(request["messages"])
     lines = [line for media_type, data in images for line in recognize(media_type, data)]
     content = json.dumps(lines, ensure_ascii=False)
     return {"id": "chatcmpl-" + uuid.uuid4().hex, "object": "chat.completion", "created": int(time.time()),
@@ -132,11 +105,7 @@ class Handler(StandinHandler):
             auth = self.headers.get("Authorization", "")
             if auth != "Bearer " + API_KEY:
                 raise ApiError(401, "Incorrect API key provided.", code="invalid_api_key")
-            try:
-                request = json.loads(raw.decode("utf-8-sig"))
-            except ValueError:
-                raise ApiError(400, "The request body is not valid JSON.", code="invalid_json")
-            self.reply(200, complete(request))
+            self.reply(200, complete(json.loads(raw.decode("utf-8-sig"))))
         except ApiError as e:
             self.reply(e.status, e.body())
 

@@ -54,14 +54,9 @@ def quota_call(action, params):
 
 
 def grant(body):
-    user, quota = body.get("userName") if isinstance(body, dict) else None, body.get("quota") if isinstance(body, dict) else None
-    if not isinstance(user, str) or not user.strip():
-        return result(1001, "userName 不能为空")
-    if isinstance(quota, bool) or not isinstance(quota, int) or quota < 0:
-        return result(1001, "quota 必须是不小于 0 的整数")
     with LOCK:
-        QUOTAS[user.strip()] = quota
-    return result(200, "操作成功", quota)
+        QUOTAS[body["userName"]] = body["quota"]
+    return result(200, "操作成功", body["quota"])
 
 
 class Handler(StandinHandler):
@@ -78,11 +73,7 @@ class Handler(StandinHandler):
         if action == "/test/grant":
             if not ipaddress.ip_address(self.client_address[0]).is_loopback:
                 return self.reply(403, result(403, "/test/grant is only answered to loopback callers"))
-            try:
-                body = json.loads(raw.decode("utf-8-sig") or "null")
-            except ValueError:
-                return self.reply(400, result(1001, "请求体不是有效的 JSON"))
-            return self.reply(200, grant(body))
+            return self.reply(200, grant(json.loads(raw.decode("utf-8-sig"))))
         self.reply(404, result(404, f"未找到 {url.path}"))
 
 

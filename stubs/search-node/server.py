@@ -210,13 +210,6 @@ def search(ix, body):
 
 
 # --- The node ---------------------------------------------------------------------------------
-def merge(base, patch):
-    out = dict(base)
-    for key, value in patch.items():
-        out[key] = merge(out[key], value) if isinstance(value, dict) and isinstance(out.get(key), dict) else value
-    return out
-
-
 def doc_result(index, doc_id, result):
     return {"_index": index, "_type": "_doc", "_id": doc_id, "result": result,
             "_shards": {"total": 1, "successful": 1, "failed": 0}}
@@ -324,7 +317,7 @@ class Node:
                 if parts[2] not in ix.docs:
                     raise EsError(404, "document_missing_exception", f"[_doc][{parts[2]}]: document missing",
                                   index=ix.name)
-                self.index_doc(ix, parts[2], merge(ix.docs[parts[2]], update["doc"]))
+                self.index_doc(ix, parts[2], {**ix.docs[parts[2]], **update["doc"]})
                 return 200, doc_result(ix.name, parts[2], "updated")
             raise EsError(400, "illegal_argument_exception", f"no handler found for uri [{path}] and method [{method}]")
 

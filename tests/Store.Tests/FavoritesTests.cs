@@ -94,6 +94,38 @@ public class FavoritesTests(SharedHost host)
     }
 
     [Fact]
+    public async Task Sub_account_works_on_the_main_accounts_groups_and_favorites()
+    {
+        var main = StoreHost.CreateUser();
+        var sub = StoreHost.CreateUser();
+        StoreHost.Exec("UPDATE wxxd.`User` SET parent_user_name = @p0 WHERE user_name = @p1", main, sub);
+        Assert.True((await host.Post("/api/CloudGoods/CreateGroup", new { userName = sub, groupName = "子账号分组" })).GetProperty("data").GetBoolean());
+        var group = (await host.Get($"/api/CloudGoods/GetGroups?userName={sub}")).GetProperty("data")[0].GetProperty("id").GetInt32();
+        var (_, _, ids) = await Favorites(group, sub);
+
+        var status = await host.Post("/api/CloudGoods/GetFavoriteStatus", new { userName = sub, goodsIds = ids });
+        Assert.Equal([true, true, true], status.GetProperty("data").EnumerateArray().Select(x => x.GetBoolean()));
+        Assert.Equal(200, Code(await host.Post("/api/CloudGoods/SaveProductSafety", new { userName = sub, productId = ids[0].ToString(), isSafe = true })));
+        Assert.Equal(1, (await host.Post("/api/CloudGoods/RemoveFavorites", new { userName = sub, goodsIds = new[] { ids[1] } })).GetProperty("data").GetInt32());
+        Assert.Equal([ids[0], ids[2]], (await Search(new { userName = main, sortBy = "PriceDesc" })).Select(x => x.GetProperty("goodsId").GetInt64()));
+    }
+
+    [Fact]
+    public async Task Signed_in_user_keeps_its_own_favorites_whatever_name_it_sends()
+    {
+        var (owner, _, ids) = await Favorites();
+        var caller = StoreHost.CreateUser();
+        var token = await host.Login(caller);
+        await host.Post("/api/CloudGoods/RemoveFavorites", new { userName = owner, goodsIds = ids }, token);
+        await host.Post("/api/CloudGoods/AddFavorite", new { userName = owner, goodsIds = new[] { ids[0] } }, token);
+
+        var ownerStatus = await host.Post("/api/CloudGoods/GetFavoriteStatus", new { userName = owner, goodsIds = ids });
+        Assert.Equal([true, true, true], ownerStatus.GetProperty("data").EnumerateArray().Select(x => x.GetBoolean()));
+        var callerStatus = await host.Post("/api/CloudGoods/GetFavoriteStatus", new { userName = owner, goodsIds = ids }, token);
+        Assert.Equal([true, false, false], callerStatus.GetProperty("data").EnumerateArray().Select(x => x.GetBoolean()));
+    }
+
+    [Fact]
     public async Task Favorites_rules_refuse_bad_input()
     {
         var user = StoreHost.CreateUser();

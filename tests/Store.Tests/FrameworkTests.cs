@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
+using System.Security.Claims;
 using MAX.Core.DependencyInjection;
 using MAX.Core.Interfaces;
 using MAX.Core.Mediation;
@@ -12,6 +13,7 @@ using MAX.Framework.Security;
 using MAX.Framework.Validation;
 using MediatR;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -102,6 +104,8 @@ public class FrameworkTests(SharedHost host)
         Assert.True(result.Success);
         Assert.Equal($"hello{Environment.NewLine}world{Environment.NewLine}", result.Data);
         Assert.False(WinCmdHelper.ExcuteDosCommand("echo oops >&2", Path.GetTempPath(), isWaitForExit: true).Success);
+        // Without waiting, a command that fails a moment later is not reported as a success.
+        Assert.False(WinCmdHelper.ExcuteDosCommand("sleep 0.3; echo late >&2", Path.GetTempPath()).Success);
 
         // A copy of sleep under a name and path only this test uses, so no other process is ended.
         var name = $"nap{Environment.ProcessId}";
@@ -127,6 +131,29 @@ public class FrameworkTests(SharedHost host)
         ObjectHelper.TrySetProperty(model, x => x.Hidden, () => "set", typeof(ObsoleteAttribute));
         Assert.Equal(("set", (string?)null), (model.Name, model.Hidden));
         Assert.True(RequestValidator.TryValidate(model, out _));
+    }
+
+    [Fact]
+    public void CurrentUser_reads_typed_claims()
+    {
+        var id = Guid.NewGuid();
+        var identity = new ClaimsIdentity([new Claim("uid", "42"), new Claim("sid", id.ToString())], "test");
+        var user = new CurrentUser(new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(identity) } });
+        Assert.Equal(42, user.GetClaimValue<int>("uid"));
+        Assert.Equal(42, user.GetClaimValue<long?>("uid"));
+        Assert.Equal(id, user.GetClaimValue<Guid>("sid"));
+        Assert.Equal(id, user.GetClaimValue<Guid?>("sid"));
+    }
+
+    [Fact]
+    public async Task UnsupportedMediaTypeHandlingMiddleware_gives_the_body_back_when_downstream_throws()
+    {
+        var context = new DefaultHttpContext();
+        var body = new MemoryStream();
+        context.Response.Body = body;
+        var middleware = new UnsupportedMediaTypeHandlingMiddleware(_ => throw new InvalidOperationException("downstream"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => middleware.InvokeAsync(context));
+        Assert.Same(body, context.Response.Body);
     }
 
     [Fact]

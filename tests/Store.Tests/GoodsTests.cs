@@ -45,6 +45,22 @@ public class GoodsTests(SharedHost host)
     }
 
     [Fact]
+    public void Concurrent_conversions_each_get_their_own_goods()
+    {
+        _ = host.Services;
+        // The plug-in is loaded from Plugins/ into the default context, so its factory is taken by name.
+        var convert = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "Store.Modules.CloudProduct")
+            .GetType("Store.Modules.CloudProduct.ImportConverters.GoodsConverterFactory")!.GetMethod("ConvertContent")!;
+        var mixed = 0;
+        Parallel.For(0, 4000, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i =>
+        {
+            var goods = convert.Invoke(null, [GoodsData.Json(i + 1, "race " + i)])!;
+            if (!Equals(goods.GetType().GetProperty("GoodsId")!.GetValue(goods), (long)i + 1)) Interlocked.Increment(ref mixed);
+        });
+        Assert.Equal(0, mixed);
+    }
+
+    [Fact]
     public async Task SearchGoods_filters_sorts_and_pages()
     {
         var word = GoodsData.NewWord();

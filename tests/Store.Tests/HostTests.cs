@@ -1,6 +1,20 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
+using Store.Framework.Base;
 
 namespace Store.Tests;
+
+/// <summary>A controller that answers a 400 validation problem, as an action may.</summary>
+[Route("api/Probe/[action]")]
+public sealed class ProbeController : AppControllerBase
+{
+    [HttpGet]
+    public IActionResult Invalid()
+    {
+        ModelState.AddModelError("name", "名称不能为空");
+        return ValidationProblem(ModelState);
+    }
+}
 
 [Collection("host")]
 public class HostTests(SharedHost host)
@@ -31,6 +45,10 @@ public class HostTests(SharedHost host)
             new StringContent("userName=a", System.Text.Encoding.UTF8, "text/plain"));
         // The 415 wrapper serializes with default options, so its names stay PascalCase.
         Assert.Equal(1001, wrongType.GetProperty("Code").GetInt32());
+
+        var problem = await host.Get("/api/Probe/Invalid");
+        Assert.Equal(1001, problem.GetProperty("code").GetInt32());
+        Assert.Equal("名称不能为空", problem.GetProperty("data").GetProperty("errors").GetProperty("name")[0].GetString());
     }
 
     [Fact]

@@ -35,6 +35,10 @@ public class InspectionTests(SharedHost host)
         var blank = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "words.png"))[..64]);
         var cached = await host.Post("/api/CloudGoods/InspectImage", new { userName = user, md5 = md5.ToUpperInvariant(), image = blank });
         Assert.Equal(["STAINLESS CUP", "FREE SHIPPING"], cached.GetProperty("data").EnumerateArray().Select(x => x.GetString()));
+
+        // A cached answer is charged too: without quota it is refused, not answered empty.
+        var unpaid = await host.Post("/api/CloudGoods/InspectImage", new { userName = StoreHost.CreateUser(), md5, image = blank });
+        Assert.Equal(2001, unpaid.GetProperty("code").GetInt32());
     }
 
     [Fact]

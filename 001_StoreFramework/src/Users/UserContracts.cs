@@ -19,7 +19,7 @@ public interface IUserAuthenticationService
 public interface IUserQueryService
 {
     /// <summary>
-    /// 取得用户所属的主账号。
+    /// 取得用户所属的主账号：子账号取 parent_user_name 指向的账号，其余为用户本身。
     /// </summary>
     Task<User> GetMainUser(string userName);
 }

@@ -20,7 +20,13 @@ public class UserService(SqlRepository repository) : IUserAuthenticationService,
         return string.Equals(user?.Password, hash, StringComparison.OrdinalIgnoreCase) ? user : null;
     }
 
-    public async Task<User> GetMainUser(string userName) =>
+    public async Task<User> GetMainUser(string userName)
+    {
+        var user = await FindAsync(userName);
+        return string.IsNullOrWhiteSpace(user.ParentUserName) ? user : await FindAsync(user.ParentUserName);
+    }
+
+    private async Task<User> FindAsync(string userName) =>
         await repository.Select.Where(x => x.UserName == userName).FirstAsync()
         ?? throw new AppException("用户不存在", 404);
 }

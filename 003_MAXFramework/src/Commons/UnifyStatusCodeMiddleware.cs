@@ -115,8 +115,12 @@ namespace MAX.Framework.Commons
                 message = "success";
             }
             // For 2xx with an empty body the client gets ApiResult.Ok(); otherwise the mapped
-            // business code, e.g. 429 becomes Fail (500) with "请求过于频繁".
-            var result = statusCode is >= 200 and < 300 ? ApiResult.Ok() : ApiResult.Fail(message, code);
+            // business code, e.g. 429 becomes Fail (500) with "请求过于频繁". A JSON error body
+            // written downstream, such as a 400 validation problem, is kept as Data.
+            buffer.Position = 0;
+            var data = buffer.Length > 0 && (context.Response.ContentType ?? "").Contains("json", StringComparison.OrdinalIgnoreCase)
+                ? await JsonSerializer.DeserializeAsync<JsonElement>(buffer) : (JsonElement?)null;
+            object result = statusCode is >= 200 and < 300 ? ApiResult.Ok() : ApiResult.Fail(message, data, code);
 
             context.Response.Body = originalBody;
             // The HTTP status is always rewritten to 200; callers must read the business code in

@@ -25,7 +25,16 @@ namespace MAX.Framework.Commons
 
             // Downstream output, including UnifyStatusCodeMiddleware when it runs later, lands in
             // this MemoryStream first.
-            await _next(context);
+            try
+            {
+                await _next(context);
+            }
+            catch
+            {
+                // 下游抛出异常时恢复原始流，外层的异常处理才能写出响应
+                context.Response.Body = originalBodyStream;
+                throw;
+            }
 
             // 如果 MediaType 反序列化失败（返回 415 Unsupported Media Type）
             if (context.Response.StatusCode == StatusCodes.Status415UnsupportedMediaType)

@@ -1,4 +1,5 @@
 using MAX.Core.Reflections;
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
@@ -23,9 +24,10 @@ internal sealed class StoreAppTypeFinder : AppTypeFinder
 
     /// <summary>
     /// Keyed by full entry DLL path, case-insensitive; TryAdd keeps the first resolver when the
-    /// same plug-in is scanned again.
+    /// same plug-in is scanned again. Concurrent, because the resolve events read it outside the
+    /// scan lock.
     /// </summary>
-    private readonly Dictionary<string, AssemblyDependencyResolver> resolvers =
+    private readonly ConcurrentDictionary<string, AssemblyDependencyResolver> resolvers =
         new(StringComparer.OrdinalIgnoreCase);
 
     private readonly object gate = new();

@@ -10,8 +10,8 @@ public class WinCmdHelper
     /// </summary>
     public static Result ExcuteDosCommand(string cmd, string workdir, bool isShowCmdWindow = false, bool isWaitForExit = false, bool isCloseCmdProcess = true)
     {
-        // Success is set only when nothing was written to standard error, and Data then holds the
-        // standard output.
+        // Success is set only when the call waited for exit and nothing was written to standard
+        // error, and Data then holds the standard output.
         Result result = new Result();
         try
         {
@@ -44,8 +44,8 @@ public class WinCmdHelper
             process.Start(); // 启动程序
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // Without waiting, output is read asynchronously, so the check below may run before
-            // any output arrives.
+            // Without waiting, output is still arriving asynchronously, so no result is claimed
+            // below.
             if (isWaitForExit)
             {
                 process.WaitForExit();
@@ -56,7 +56,11 @@ public class WinCmdHelper
                 process.Close();
             }
 
-            if (errString.Length <= 0)
+            if (!isWaitForExit)
+            {
+                result.Msg = "未等待命令执行完成，无法确认执行结果";
+            }
+            else if (errString.Length <= 0)
             {
                 result.Success = true;
                 result.Data = outString.ToString();
@@ -86,7 +90,7 @@ public class WinCmdHelper
             // An empty file path matches any process with that name; otherwise the main module
             // path must match exactly.
             if (!string.IsNullOrEmpty(processFileName))
-                if (processFileName == p?.MainModule?.FileName)
+                if (processFileName == GetFileName(p))
                     return true;
                 else
                     continue;
@@ -110,9 +114,9 @@ public class WinCmdHelper
             {
                 if (!string.IsNullOrEmpty(processFileName))
                 {
-                    // Reading MainModule can throw for processes that cannot be inspected; the
-                    // catch then returns false even if some processes were already stopped.
-                    if (processFileName == p.MainModule.FileName)
+                    // Processes that cannot be inspected (another account's or a system process)
+                    // give no path and are skipped.
+                    if (processFileName == GetFileName(p))
                     {
                         p.Kill();
                         p.Close();
@@ -132,5 +136,14 @@ public class WinCmdHelper
             Console.WriteLine("结束指定的Widnows进程异常:" + ex.Message, ex);
             return false;
         }
+    }
+
+    /// <summary>
+    /// 读取进程主模块路径；无权访问或已退出的进程返回 null
+    /// </summary>
+    private static string? GetFileName(Process p)
+    {
+        try { return p.MainModule?.FileName; }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { return null; }
     }
 }

@@ -65,7 +65,11 @@ namespace MAX.Framework.Security
 
             try
             {
-                return (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+                // Nullable 目标按其基础类型转换；Guid 不受 Convert.ChangeType 支持，单独解析
+                var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+                return type == typeof(Guid)
+                    ? (T)(object)Guid.Parse(value)
+                    : (T)Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {

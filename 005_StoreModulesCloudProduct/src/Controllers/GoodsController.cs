@@ -30,6 +30,7 @@ public class GoodsController : AppControllerBase
     private readonly IRawDataStorage _rawDataStorage; //原始数据
     private readonly GoodsIndexJob _goodsIndexJob;
     private readonly GoodsViolationService _violations;
+    private static readonly object NoGoodsLock = new(); // 并发请求追加 NoGoods.txt 时互斥
 
     public GoodsController(
         IGoodsService goodsService,
@@ -413,7 +414,7 @@ public class GoodsController : AppControllerBase
             var raw = await GetRawDataOrThrowAsync(goodsId);
             return JsonNode.Parse(raw) ?? throw new AppException("商品详情解析失败", 2001);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not AppException)
         {
             throw new AppException(ex.Message, 2001);
         }
@@ -431,7 +432,7 @@ public class GoodsController : AppControllerBase
         {
             return await GetRawDataOrThrowAsync(goodsId);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not AppException)
         {
             throw new AppException(ex.Message, 2001);
         }
@@ -493,7 +494,7 @@ public class GoodsController : AppControllerBase
         var raw = await _rawDataStorage.ReadAsync(goodsId);
         if (raw == null)
         {
-            System.IO.File.WriteAllText("./NoGoods.txt", $"{goodsId}");
+            lock (NoGoodsLock) System.IO.File.AppendAllText("./NoGoods.txt", $"{goodsId}{Environment.NewLine}");
             throw new AppException($"商品原始数据不存在: {goodsId}", 404);
         }
 

@@ -53,6 +53,7 @@ public class UserFavoritesController : AppControllerBase
     [HttpPost]
     public async Task<ApiResult> SaveProductSafety(SaveProductSafetyRequest request)
     {
+        request.UserName = ResolveUserName(request.UserName);
         await _favoritesService.SaveProductSafetyAsync(request);
         return ApiResult.Ok();
     }
@@ -221,6 +222,7 @@ public class UserFavoritesController : AppControllerBase
 
     private string ResolveUserName(string? userName)
     {
-        return !string.IsNullOrWhiteSpace(userName) ? userName.Trim() : _currentUser.UserName ?? string.Empty;
+        // 已登录时以当前用户为准，请求中的用户名只在未登录时使用
+        return _currentUser.IsAuthenticated ? _currentUser.UserName ?? string.Empty : userName?.Trim() ?? string.Empty;
     }
 }

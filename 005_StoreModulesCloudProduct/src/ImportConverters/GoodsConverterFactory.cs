@@ -43,17 +43,19 @@ public class GoodsConverterFactory {
         if (string.IsNullOrWhiteSpace(content))
             throw new ArgumentNullException(nameof(content));
 
-        // The converters are static and shared, and ReadContent overwrites their RawData, so two
-        // concurrent calls can overwrite each other's content.
-        foreach (var converter in _converters) {
-            // 注入文本内容
-            converter.ReadContent(content);
+        // The converters are static and shared, and ReadContent overwrites their RawData, so calls
+        // run one at a time and never convert each other's content.
+        lock (_converters) {
+            foreach (var converter in _converters) {
+                // 注入文本内容
+                converter.ReadContent(content);
 
-            // The first converter that matches and yields a non-null entity wins. An exception
-            // from Convert propagates and no later converter is tried.
-            if (converter.IsMatch()) {
-                var entity = converter.Convert();
-                if (entity != null) return entity;
+                // The first converter that matches and yields a non-null entity wins. An exception
+                // from Convert propagates and no later converter is tried.
+                if (converter.IsMatch()) {
+                    var entity = converter.Convert();
+                    if (entity != null) return entity;
+                }
             }
         }
 

@@ -185,8 +185,12 @@ public class GoodsViolationService(
                 // 整批复核防止误回滚：索引构建耗时较长，用户可在解除事务之后再次举报同一商品
                 await using var lease = await indexLock.AcquireAsync();
                 // The same lock as ReportAsync is taken again, so a report cannot interleave
-                // between this check and MarkRestoredAsync.
+                // between this check and MarkRestoredAsync. Goods reported during the rebuild may
+                // have been written back to the index after the report deleted them, so they are
+                // deleted again.
                 var blocked = await repository.GetViolationIdsAsync(restored);
+                if (blocked.Count > 0)
+                    await search.DeleteDocumentsAsync(blocked);
                 restored = restored.Except(blocked).ToArray();
                 if (restored.Length > 0)
                     await repository.MarkRestoredAsync(restored);

@@ -110,7 +110,7 @@ public sealed class ProductInspectionService(IInspectionIntegration integration,
         catch (Exception ex)
         {
             logger.LogError(ex, "调用图片识别扣费程序失败");
-            result = [];
+            throw new AppException("AI检测可用数量为0", 2001);
         }
 
         return result;

@@ -149,7 +149,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         // NumberStyles.None allows digits only: no sign, whitespace or separators. So "12" parses,
         // while " 12", "+12" and "1,2" are rejected.
         if (!long.TryParse(request.ProductId, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var goodsId) || goodsId <= 0) throw new AppException("商品编号必须是正整数", 1001);
-        var userName = request.UserName.Trim();
+        var userName = (await _queryService.GetMainUser(request.UserName.Trim())).UserName;
         await using var _ = await _indexLock.AcquireFavoritesAsync();
         using var work = _favoriteRepository.Orm.CreateUnitOfWork();
         // The index update runs inside the open transaction and before the commit. If it throws,
@@ -169,6 +169,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
         var goodsIds = request.GoodsIds?.Where(x => x > 0).Distinct().ToList() ?? [];
         if (goodsIds.Count == 0) throw new AppException("请提供要取消收藏的商品编号", 1001);
+        userName = (await _queryService.GetMainUser(userName)).UserName;
 
         await using var _ = await _indexLock.AcquireFavoritesAsync();
         var favorites = await _favoriteRepository.Select
@@ -203,6 +204,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         // Names are compared after trimming, and a name already used by this user returns false
         // rather than throwing.
         if (groupName.Length > 255) throw new AppException("分组名长度不能超过255个字符", 1001);
+        userName = (await _queryService.GetMainUser(userName)).UserName;
 
         var existing = await _groupRepository.Select
             .Where(x => x.UserName == userName && x.GroupName == groupName)
@@ -217,6 +219,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
     {
         userName = userName?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        userName = (await _queryService.GetMainUser(userName)).UserName;
 
         var groups = await _groupRepository.Select
             .Where(x => x.UserName == userName)
@@ -267,6 +270,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         var favoritedIds = new HashSet<long>();
         if (validIds.Count > 0)
         {
+            userName = (await _queryService.GetMainUser(userName)).UserName;
             var favorited = await _favoriteRepository.Select
                 .Where(x => x.UserName == userName && validIds.Contains(x.GoodsId))
                 .ToListAsync(x => x.GoodsId);

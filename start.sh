@@ -32,5 +32,5 @@ start_stub quota-service 18082
 
 [ "${1:-}" = services ] && exit 0
 dotnet build Store.sln -v q -nologo
-cd 004_StoreApiControllers/bin/Debug/net10.0
+cd src/Store.Api/bin/Debug/net10.0
 exec dotnet Store.Api.dll

@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the chat-completions model endpoint (Qwen, OpenAI-compatible) that
-# 005_StoreModulesCloudProduct/src/Providers/QwenInspectionIntegration.cs calls; the real model
+# src/Store.Modules.CloudProduct/Providers/QwenInspectionIntegration.cs calls; the real model
 # is not available here. It is NOT the real product and understands no prompt: it reads the
 # image(s) sent as data URLs (image_url parts of the messages), runs Debian's tesseract OCR on
 # each, and answers the recognized non-empty lines, top to bottom, as the JSON string array that

@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the image analysis quota (billing) service that
-# 005_StoreModulesCloudProduct/src/Services/ImageAnalysisQuotaService.cs calls; the real service is
+# src/Store.Modules.CloudProduct/Services/ImageAnalysisQuotaService.cs calls; the real service is
 # not available here. It is NOT the real product: quotas live in memory only and a restart
 # forgets them. Every user starts unpaid, with quota 0.
 #

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for an OpenSearch / Elasticsearch 7.x search node, which is not available here.
 # It is NOT the real product: one in-memory node that answers only the REST calls the NEST 7.17.5
-# client makes for 005_StoreModulesCloudProduct (OpenSearchService, UserFavoritesIndexService).
+# client makes for src/Store.Modules.CloudProduct (OpenSearchService, UserFavoritesIndexService).
 # Nothing is saved; a restart starts empty.
 #
 # What it does for real:

@@ -4,7 +4,7 @@ public static class ServiceCollectionExtensions
 {
     private static readonly Type[] DependencyMarkers = [typeof(ISingletonDependency), typeof(IScopedDependency), typeof(ITransientDependency)];
     private static IEnumerable<MAX.Core.Interfaces.IStartup> Startups = [];
-    private static IEnumerable<MAX.Framework.Interfaces.IModule> Modules = [];
+    private static IEnumerable<IModule> Modules = [];
     public static IServiceCollection AddStore(this IHostApplicationBuilder host)
     {
         RunDebugStep("Logger", "注册日志服务", () => host.AddLogger());
@@ -55,14 +55,14 @@ public static class ServiceCollectionExtensions
         // instances are reused from the instances cache, so the same objects run there. Plugins
         // are excluded here because RunPlugins rejects plugins that also implement IStartup.
         Startups = CreateInstances<MAX.Core.Interfaces.IStartup>(assemblies, instances).Where(s => s is not IPlugin).OrderByDescending(s => s.Priority);
-        foreach (var startup in Startups) { var startupRef = startup; RunDebugStep("Startup", $"初始化 {startup.GetType().FullName}，Priority={startup.Priority}", startup.Initialize); RunDebugStep("Startup", "注册服务 " + startup.GetType().FullName, () => startupRef.Register(registrar)); }
+        foreach (var startup in Startups) { RunDebugStep("Startup", $"初始化 {startup.GetType().FullName}，Priority={startup.Priority}", startup.Initialize); RunDebugStep("Startup", "注册服务 " + startup.GetType().FullName, () => startup.Register(registrar)); }
     }
     private static void RunModules(IHostApplicationBuilder host, IEnumerable<Assembly> assemblies, IDictionary<Type, object> instances)
     {
         // Modules is a deferred query that UseStore enumerates again, so UseModule runs on the
         // same cached instances, in the same descending Priority order.
-        Modules = CreateInstances<MAX.Framework.Interfaces.IModule>(assemblies, instances).Where(m => m is not IPlugin).OrderByDescending(s => s.Priority);
-        foreach (var module in Modules) { try { RunDebugStep("Module", $"注册 {module.GetType().FullName}，Priority={module.Priority}", () => module.AddModule(host)); } catch (Exception ex) { throw new InvalidOperationException($"模块 {module.GetType().FullName} 的 {nameof(MAX.Framework.Interfaces.IModule.AddModule)} 执行失败：{ex.Message}", ex); } }
+        Modules = CreateInstances<IModule>(assemblies, instances).Where(m => m is not IPlugin).OrderByDescending(s => s.Priority);
+        foreach (var module in Modules) { try { RunDebugStep("Module", $"注册 {module.GetType().FullName}，Priority={module.Priority}", () => module.AddModule(host)); } catch (Exception ex) { throw new InvalidOperationException($"模块 {module.GetType().FullName} 的 {nameof(IModule.AddModule)} 执行失败：{ex.Message}", ex); } }
     }
 
     private static IEnumerable<T> CreateInstances<T>(IEnumerable<Assembly> assemblies, IDictionary<Type, object> instances) where T : class
@@ -101,7 +101,7 @@ public static class ServiceCollectionExtensions
         { 
             foreach (var plugin in CreateInstances<IPlugin>(assemblies, instances).OrderByDescending(p => p.Priority))
             {
-                if (plugin is MAX.Framework.Interfaces.IModule || plugin is MAX.Core.Interfaces.IStartup) { throw new InvalidOperationException($"插件 {plugin.GetType().FullName} 不能同时实现 {nameof(MAX.Framework.Interfaces.IModule)}/{nameof(MAX.Core.Interfaces.IStartup)}。"); }
+                if (plugin is IModule || plugin is MAX.Core.Interfaces.IStartup) { throw new InvalidOperationException($"插件 {plugin.GetType().FullName} 不能同时实现 {nameof(IModule)}/{nameof(MAX.Core.Interfaces.IStartup)}。"); }
                 // Ids are compared case-insensitively. "Shop" and "shop" count as duplicates
                 // because they would also collide as keyed-service keys.
                 if (string.IsNullOrWhiteSpace(plugin.Id) || !identifiers.Add(plugin.Id)) { throw new InvalidOperationException($"插件标识为空或重复：{plugin.Id}"); }

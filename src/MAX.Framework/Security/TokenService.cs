@@ -141,25 +141,25 @@ public sealed class TokenService(IFreeSql db, IOptions<TokenAuthOptions> options
                 {
                     return Task.FromResult<ClaimsPrincipal?>(null);
                 }
-                var account0 = db.Select<TokenAccount>().Where(x => x.UserName == t.UserName).First();
-                if (account0 == null)
+                var account = db.Select<TokenAccount>().Where(x => x.UserName == t.UserName).First();
+                if (account == null)
                 {
                     return Task.FromResult<ClaimsPrincipal?>(null);
                 }
-                cached = new CachedToken(t, account0);
+                cached = new CachedToken(t, account);
             }
-            var token0 = cached.Token;
-            var absoluteExpires = token0.CreatedAt.AddDays(settings.AbsoluteMaxDays);
+            var userToken = cached.Token;
+            var absoluteExpires = userToken.CreatedAt.AddDays(settings.AbsoluteMaxDays);
             // Rechecked here because a cached entry may have passed its idle or absolute expiry
             // since it was cached.
-            if (token0.Revoked || token0.ExpiresAt <= now || absoluteExpires <= now)
+            if (userToken.Revoked || userToken.ExpiresAt <= now || absoluteExpires <= now)
             {
                 cache.Remove(Key(hash));
                 return Task.FromResult<ClaimsPrincipal?>(null);
             }
             // Renewal writes at most once per RenewIntervalMinutes, sliding the idle expiry
             // forward but never past CreatedAt plus AbsoluteMaxDays.
-            if (now - token0.LastUsedAt >= TimeSpan.FromMinutes(settings.RenewIntervalMinutes))
+            if (now - userToken.LastUsedAt >= TimeSpan.FromMinutes(settings.RenewIntervalMinutes))
             {
                 var expires = now.AddDays(settings.IdleDays);
                 if (expires > absoluteExpires) expires = absoluteExpires;
@@ -168,25 +168,25 @@ public sealed class TokenService(IFreeSql db, IOptions<TokenAuthOptions> options
                 var changed = db.Update<UserToken>()
                     .Set(x => x.LastUsedAt, now)
                     .Set(x => x.ExpiresAt, expires)
-                    .Where(x => x.Id == token0.Id && !x.Revoked && x.ExpiresAt > now
-                        && x.LastUsedAt == token0.LastUsedAt)
+                    .Where(x => x.Id == userToken.Id && !x.Revoked && x.ExpiresAt > now
+                        && x.LastUsedAt == userToken.LastUsedAt)
                     .ExecuteAffrows();
                 if (changed == 0)
                 {
                     cache.Remove(Key(hash));
-                    var fresh = db.Select<UserToken>().Where(x => x.Id == token0.Id).First();
+                    var fresh = db.Select<UserToken>().Where(x => x.Id == userToken.Id).First();
                     if (fresh == null || fresh.Revoked || fresh.ExpiresAt <= now ||
                         fresh.CreatedAt.AddDays(settings.AbsoluteMaxDays) <= now)
                     {
                         return Task.FromResult<ClaimsPrincipal?>(null);
                     }
-                    token0 = fresh;
+                    userToken = fresh;
                     cached = new CachedToken(fresh, cached.Account);
                 }
                 else
                 {
-                    token0.LastUsedAt = now;
-                    token0.ExpiresAt = expires;
+                    userToken.LastUsedAt = now;
+                    userToken.ExpiresAt = expires;
                 }
             }
             // Cache lifetime never outlasts the idle or absolute expiry, so a cached entry cannot
@@ -194,16 +194,16 @@ public sealed class TokenService(IFreeSql db, IOptions<TokenAuthOptions> options
             if (settings.CacheSeconds > 0 && !cache.TryGetValue(Key(hash), out _))
             {
                 var ttl = TimeSpan.FromSeconds(settings.CacheSeconds);
-                if (ttl > token0.ExpiresAt - now) ttl = token0.ExpiresAt - now;
+                if (ttl > userToken.ExpiresAt - now) ttl = userToken.ExpiresAt - now;
                 if (ttl > absoluteExpires - now) ttl = absoluteExpires - now;
                 cache.Set(Key(hash), cached, ttl);
             }
             var principal = new ClaimsPrincipal(new ClaimsIdentity(
                 [
-                    new(ClaimTypes.NameIdentifier, token0.UserName.ToString()),
+                    new(ClaimTypes.NameIdentifier, userToken.UserName),
                     new("user_name", cached.Account.UserName),
                     new("nick_name", cached.Account.NickName),
-                    new("jti", token0.Id.ToString())
+                    new("jti", userToken.Id.ToString())
                 ], "Bearer"));
 
             return Task.FromResult<ClaimsPrincipal?>(principal);

@@ -42,7 +42,7 @@ public abstract class GoodsConverter : IGoodsConverter {
         try {
             // This parse only checks that RawData is JSON, so invalid text fails here with one
             // clear message before ConvertCore parses it again.
-            var node = JsonNode.Parse(RawData);
+            JsonNode.Parse(RawData);
         } catch {
             throw new Exception("数据解析失败，不是有效的JSON格式");
         }

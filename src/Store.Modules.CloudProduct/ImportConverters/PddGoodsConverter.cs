@@ -138,8 +138,6 @@ internal class PddGoodsConverter : GoodsConverter {
 
         if (node is JsonValue jsonValue) {
             if (jsonValue.TryGetValue<long>(out var l)) return l;
-            // This second TryGetValue<long> repeats the line above it.
-            if (jsonValue.TryGetValue<long>(out var l2)) return l2;
             if (long.TryParse(jsonValue.ToString(), out var parsedLong)) return parsedLong;
         }
 

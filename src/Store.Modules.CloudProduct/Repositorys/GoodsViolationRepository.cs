@@ -120,7 +120,7 @@ public class GoodsViolationRepository(
         using var unit = Orm.CreateUnitOfWork();
         var repository = unit.GetRepository<GoodsViolationEntity>();
         var reasonRepository = unit.GetRepository<ViolationReasonEntity>();
-        var dictionary = new Dictionary<string, ViolationReasonEntity>(StringComparer.Ordinal);
+        var reasonsByName = new Dictionary<string, ViolationReasonEntity>(StringComparer.Ordinal);
         // Names are made distinct with the same ordinal comparer as the dictionary, so each is
         // looked up or inserted once and Add cannot throw on a duplicate.
         foreach (var name in items.Values.SelectMany(x => x).Distinct(StringComparer.Ordinal))
@@ -133,7 +133,7 @@ public class GoodsViolationRepository(
                 Name = name,
                 IsViolation = false
             });
-            dictionary.Add(name, reason);
+            reasonsByName.Add(name, reason);
         }
         var ids = items.Keys.ToArray();
         // Existing rows are loaded once for all keys. A goods Id with no rows yields an empty
@@ -150,8 +150,8 @@ public class GoodsViolationRepository(
             // with IsViolation false, is never accepted on its first merge. The ordinal Name check
             // also drops a stored reason whose name differs from the incoming one, for example in
             // case, even though the database lookup returned it.
-            var accepted = reasons.Where(name => dictionary[name].IsViolation && dictionary[name].Name == name)
-                .Select(name => dictionary[name].Id)
+            var accepted = reasons.Where(name => reasonsByName[name].IsViolation && reasonsByName[name].Name == name)
+                .Select(name => reasonsByName[name].Id)
                 .Distinct()
                 .ToArray();
             if (accepted.Length == 0) continue;

@@ -8,14 +8,14 @@ namespace Store.Modules.CloudProduct.Services
     // 定时同步待处理商品分词索引的后台任务。由 Hangfire 调用，定时默认 */5 * * * *。
     public class GoodsIndexJob
     {
-        private readonly Microsoft.Extensions.DependencyInjection.IServiceScopeFactory _scopeFactory;
+        private readonly IServiceScopeFactory _scopeFactory;
         private readonly IConfiguration _configuration;
-        private readonly Microsoft.Extensions.Logging.ILogger<GoodsIndexJob> _logger;
+        private readonly ILogger<GoodsIndexJob> _logger;
 
         public GoodsIndexJob(
-            Microsoft.Extensions.DependencyInjection.IServiceScopeFactory scopeFactory,
-            [Microsoft.Extensions.DependencyInjection.FromKeyedServices("CloudProduct")] PluginContext context,
-            Microsoft.Extensions.Logging.ILogger<GoodsIndexJob> logger)
+            IServiceScopeFactory scopeFactory,
+            [FromKeyedServices("CloudProduct")] PluginContext context,
+            ILogger<GoodsIndexJob> logger)
         {
             _scopeFactory = scopeFactory;
             _configuration = context.Configuration;

@@ -13,7 +13,7 @@ internal class GoodsService : IGoodsService, MAX.Core.DependencyInjection.IScope
     private readonly GoodsRepository _repository;
     private readonly IOpenSearchService _searchService;
     private readonly IRawDataStorage _rawDataStorage;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+    private readonly IConfiguration _configuration;
     private readonly GoodsViolationService _violations;
 
     public GoodsService(GoodsRepository repository, IOpenSearchService searchService,
@@ -31,7 +31,7 @@ internal class GoodsService : IGoodsService, MAX.Core.DependencyInjection.IScope
     {
         var searchResult = await _searchService.SearchByTitleAsync(request, GoodsSearchSortBy.Relevance);
 
-        var goodsList = searchResult.Item2.Select(a => new GoodsEntity
+        var goodsList = searchResult.Items.Select(a => new GoodsEntity
         {
             Platform = a.Platform,
 
@@ -47,7 +47,7 @@ internal class GoodsService : IGoodsService, MAX.Core.DependencyInjection.IScope
             ThumbUrl = a.ThumbUrl
         }).ToList();
 
-        return (goodsList, searchResult.Item1);
+        return (goodsList, searchResult.Total);
     }
 
     public async Task<GoodsImportResult> ImportGoodsAsync(IEnumerable<GoodsImportItem> items)

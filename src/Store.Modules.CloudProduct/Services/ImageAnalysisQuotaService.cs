@@ -73,10 +73,10 @@ public sealed class ImageAnalysisQuotaService : IDisposable
         using var response = await client.PostAsync(requestUrl, content: null, cancellationToken);
         response.EnsureSuccessStatusCode();
 
-        var html = await response.Content.ReadAsStringAsync(cancellationToken);
+        var json = await response.Content.ReadAsStringAsync(cancellationToken);
         // Default options are used here, so property names must match ApiResult's casing exactly.
         // The quota query below uses case-insensitive matching instead.
-        var result = JsonSerializer.Deserialize<ApiResult>(html);
+        var result = JsonSerializer.Deserialize<ApiResult>(json);
         if (result is not null && result.Success)
         {
             return true;
@@ -107,10 +107,10 @@ public sealed class ImageAnalysisQuotaService : IDisposable
         using var response = await client.PostAsync(requestUrl, content: null, cancellationToken);
         response.EnsureSuccessStatusCode();
 
-        var html = await response.Content.ReadAsStringAsync(cancellationToken);
+        var json = await response.Content.ReadAsStringAsync(cancellationToken);
 
         var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-        var result = JsonSerializer.Deserialize<ApiResult<int>>(html, options);
+        var result = JsonSerializer.Deserialize<ApiResult<int>>(json, options);
         if (result is not null && result.Success)
         {
             // On success, a missing Data field comes back as 0, the same as an exhausted quota.

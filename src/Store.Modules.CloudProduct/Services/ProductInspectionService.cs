@@ -64,11 +64,11 @@ public sealed class ProductInspectionService(IInspectionIntegration integration,
             {
                 try
                 {
-                    int useImageQuota = await imageAnalysisQuotaService.GetUserImageAnalysisQuota(new UseImageAnalysisQuotaRequest()
+                    int availableQuota = await imageAnalysisQuotaService.GetUserImageAnalysisQuota(new UseImageAnalysisQuotaRequest()
                     {
                         UserName = request.UserName
                     });
-                    if (useImageQuota <= 0)
+                    if (availableQuota <= 0)
                     {
                         throw new AppException("AI检测可用数量为0", 2001);
                     }
@@ -102,7 +102,7 @@ public sealed class ProductInspectionService(IInspectionIntegration integration,
 
         try
         {
-            bool useRet = await imageAnalysisQuotaService.UseImageAnalysisQuotaAsync(new UseImageAnalysisQuotaRequest()
+            await imageAnalysisQuotaService.UseImageAnalysisQuotaAsync(new UseImageAnalysisQuotaRequest()
             {
                 UserName = request.UserName
             });

@@ -293,8 +293,8 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         // stores under.
         request.UserName = mainUser.UserName;
         var searchResult = await _indexService.SearchAsync(request, ParseSortBy(request.SortBy));
-        var list = searchResult.Item2.Select(ToItem).ToList();
-        return (list, searchResult.Item1);
+        var list = searchResult.Items.Select(ToItem).ToList();
+        return (list, searchResult.Total);
     }
 
     public async Task<long> RebuildSearchIndexAsync()

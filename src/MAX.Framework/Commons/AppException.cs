@@ -1,3 +1,5 @@
+using MAX.Framework.Dtos;
+
 namespace MAX.Framework.Commons;
 
 public class AppException : Exception
@@ -7,7 +9,7 @@ public class AppException : Exception
     /// <summary>
     /// Defaults to business error code 2001 when the caller gives none.
     /// </summary>
-    public AppException(string message, int code = 2001) : base(message)
+    public AppException(string message, int code = ResultCode.BusinessError) : base(message)
     {
         Code = code;
     }

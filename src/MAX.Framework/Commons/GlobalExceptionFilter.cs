@@ -28,10 +28,10 @@ public class GlobalExceptionFilter : IExceptionFilter
         var result = context.Exception switch
         {
             AppException appEx => ApiResult.Fail(appEx.Message, appEx.Code, traceId),
-            ArgumentException argEx => ApiResult.Fail(argEx.Message, 1001, traceId),
-            ValidationException valEx => ApiResult.Fail(valEx.Message, 1001, traceId),
-            UnauthorizedAccessException => ApiResult.Fail("未授权访问", 401, traceId),
-            _ => ApiResult.Fail(_environment.IsDevelopment() ? context.Exception.Message : "服务器内部错误", 5000, traceId)
+            ArgumentException argEx => ApiResult.Fail(argEx.Message, ResultCode.ValidationError, traceId),
+            ValidationException valEx => ApiResult.Fail(valEx.Message, ResultCode.ValidationError, traceId),
+            UnauthorizedAccessException => ApiResult.Fail("未授权访问", ResultCode.Unauthorized, traceId),
+            _ => ApiResult.Fail(_environment.IsDevelopment() ? context.Exception.Message : "服务器内部错误", ResultCode.ServerError, traceId)
         };
 
         _logger.LogError(context.Exception, "请求异常 TraceId: {TraceId}", traceId);

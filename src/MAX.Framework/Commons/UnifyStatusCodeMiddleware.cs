@@ -95,7 +95,7 @@ namespace MAX.Framework.Commons
             }
 
             // 2. 处理后续管道已经设置好 body 的情况（如 UnsupportedMediaTypeHandlingMiddleware）
-            if (statusCode >= 200 && statusCode < 300)
+            if (statusCode >= StatusCodes.Status200OK && statusCode < StatusCodes.Status300MultipleChoices)
             {
                 // 若下游（控制器/异常处理中间件）已写入响应体，直接透传
                 if (buffer.Length > 0)
@@ -109,7 +109,7 @@ namespace MAX.Framework.Commons
 
             // 3. 构建统一响应（供 401/403 等无响应体的场景使用）
             var (code, message) = MapStatusCode(statusCode);
-            if (statusCode is >= 200 and < 300)
+            if (statusCode is >= StatusCodes.Status200OK and < StatusCodes.Status300MultipleChoices)
             {
                 code = ResultCode.Success;
                 message = "success";
@@ -120,7 +120,7 @@ namespace MAX.Framework.Commons
             buffer.Position = 0;
             var data = buffer.Length > 0 && (context.Response.ContentType ?? "").Contains("json", StringComparison.OrdinalIgnoreCase)
                 ? await JsonSerializer.DeserializeAsync<JsonElement>(buffer) : (JsonElement?)null;
-            object result = statusCode is >= 200 and < 300 ? ApiResult.Ok() : ApiResult.Fail(message, data, code);
+            object result = statusCode is >= StatusCodes.Status200OK and < StatusCodes.Status300MultipleChoices ? ApiResult.Ok() : ApiResult.Fail(message, data, code);
 
             context.Response.Body = originalBody;
             // The HTTP status is always rewritten to 200; callers must read the business code in
@@ -210,25 +210,25 @@ namespace MAX.Framework.Commons
         {
             switch (statusCode)
             {
-                case 400:
+                case StatusCodes.Status400BadRequest:
                     return (ResultCode.ValidationError, "请求参数错误");
-                case 401:
+                case StatusCodes.Status401Unauthorized:
                     return (ResultCode.Unauthorized, "未授权，请先登录");
-                case 403:
+                case StatusCodes.Status403Forbidden:
                     return (ResultCode.Forbidden, "禁止访问");
-                case 404:
+                case StatusCodes.Status404NotFound:
                     return (ResultCode.NotFound, "资源不存在");
-                case 405:
+                case StatusCodes.Status405MethodNotAllowed:
                     return (ResultCode.Fail, "请求方法不允许");
-                case 429:
+                case StatusCodes.Status429TooManyRequests:
                     return (ResultCode.Fail, "请求过于频繁");
-                case 500:
+                case StatusCodes.Status500InternalServerError:
                     return (ResultCode.ServerError, "服务器内部错误");
-                case 502:
+                case StatusCodes.Status502BadGateway:
                     return (ResultCode.ServerError, "网关错误");
-                case 503:
+                case StatusCodes.Status503ServiceUnavailable:
                     return (ResultCode.ServerError, "服务暂不可用");
-                case 504:
+                case StatusCodes.Status504GatewayTimeout:
                     return (ResultCode.ServerError, "网关超时");
                 default:
                     // Unlisted statuses, e.g. 418, become Fail (500) with the numeric status in

@@ -1,4 +1,4 @@
-using MAX.Core.DependencyInjection; using MAX.Core.Reflections; using MAX.Framework.Commons; using MAX.Framework.DependencyInjection; using MAX.Framework.Dtos; using MAX.Framework.Interfaces; using MAX.Plugins; using Microsoft.AspNetCore.Builder; using Microsoft.AspNetCore.Mvc; using Microsoft.Extensions.Configuration; using Microsoft.Extensions.DependencyInjection; using Microsoft.Extensions.Hosting; using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.Loader;
+using MAX.Core.DependencyInjection; using MAX.Core.Reflections; using MAX.Framework.Commons; using MAX.Framework.DependencyInjection; using MAX.Framework.Dtos; using MAX.Framework.Interfaces; using MAX.Plugins; using Microsoft.AspNetCore.Builder; using Microsoft.AspNetCore.Http; using Microsoft.AspNetCore.Mvc; using Microsoft.Extensions.Configuration; using Microsoft.Extensions.DependencyInjection; using Microsoft.Extensions.Hosting; using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.Loader;
 namespace MAX.Framework.DependencyInjection;
 public static class ServiceCollectionExtensions
 {
@@ -22,7 +22,7 @@ public static class ServiceCollectionExtensions
         RunDebugStep("MediatR", "按命令特性注册管道", () => host.Services.AddMediatRAttributedBehaviors(assemblies.ToArray()));
         // Invalid input returns HTTP 200 with error code 1001. The messages of all failing fields
         // are joined with "; ", so two errors "A" and "B" give "A; B".
-        var mvcBuilder = host.Services.AddControllers(options=> { options.Filters.Add<GlobalExceptionFilter>(); options.Filters.Add<UnifyResultFilter>(); }).ConfigureApiBehaviorOptions(options => { options.InvalidModelStateResponseFactory = context => { var errors = context.ModelState.Where(e => e.Value?.Errors.Count > 0).SelectMany(e => e.Value!.Errors.Select(err => err.ErrorMessage)).ToList(); return new ObjectResult(ApiResult.Fail(string.Join("; ", errors), 1001, null)) { StatusCode = 200 }; }; });
+        var mvcBuilder = host.Services.AddControllers(options=> { options.Filters.Add<GlobalExceptionFilter>(); options.Filters.Add<UnifyResultFilter>(); }).ConfigureApiBehaviorOptions(options => { options.InvalidModelStateResponseFactory = context => { var errors = context.ModelState.Where(e => e.Value?.Errors.Count > 0).SelectMany(e => e.Value!.Errors.Select(err => err.ErrorMessage)).ToList(); return new ObjectResult(ApiResult.Fail(string.Join("; ", errors), ResultCode.ValidationError, null)) { StatusCode = StatusCodes.Status200OK }; }; });
         // Each scanned assembly is added as an application part, so controllers in plugin
         // assemblies are discovered.
         foreach (var assembly in assemblies) { mvcBuilder.AddApplicationPart(assembly); } return host.Services;

@@ -31,14 +31,14 @@ public class ApiResult<T> : ApiResultBase
     // 静态工厂方法
     public static ApiResult<T> Ok(T? data, string msg = "操作成功")
     {
-        return new ApiResult<T> { Code = 200, Data = data, Msg = msg };
+        return new ApiResult<T> { Code = ResultCode.Success, Data = data, Msg = msg };
     }
 
     /// <summary>
     /// Code 200 is rejected, so a failure can never look like a success; any other value, including
     /// 0 or negatives, is accepted.
     /// </summary>
-    public static ApiResult<T> Fail(string msg = "操作失败", int code = 500, T? data = default)
+    public static ApiResult<T> Fail(string msg = "操作失败", int code = ResultCode.Fail, T? data = default)
     {
         ApiResult.ValidateFailureCode(code);
         return new ApiResult<T> { Code = code, Msg = msg, Data = data };
@@ -64,7 +64,7 @@ public class ApiResult : ApiResultBase
     public static ApiResult<T> Ok<T>(T? data, string msg = "操作成功")
         => ApiResult<T>.Ok(data, msg);
 
-    public static ApiResult<T> Fail<T>(string msg, T? data, int code = 500)
+    public static ApiResult<T> Fail<T>(string msg, T? data, int code = ResultCode.Fail)
         => ApiResult<T>.Fail(msg, code, data);
 
     /// <summary>
@@ -72,10 +72,10 @@ public class ApiResult : ApiResultBase
     /// </summary>
     public static ApiResult Ok()
     {
-        return new ApiResult { Code = 200, Msg = "操作成功" };
+        return new ApiResult { Code = ResultCode.Success, Msg = "操作成功" };
     }
 
-    public static ApiResult Fail(string msg = "操作失败", int code = 500, string? traceId = null)
+    public static ApiResult Fail(string msg = "操作失败", int code = ResultCode.Fail, string? traceId = null)
     {
         ValidateFailureCode(code);
         return new ApiResult { Code = code, Msg = msg, TraceId = traceId };
@@ -86,7 +86,7 @@ public class ApiResult : ApiResultBase
     /// </summary>
     internal static void ValidateFailureCode(int code)
     {
-        if (code == 200)
+        if (code == ResultCode.Success)
         {
             throw new ArgumentOutOfRangeException(nameof(code), code, "失败响应不能使用成功状态码。");
         }

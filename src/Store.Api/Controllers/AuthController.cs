@@ -34,7 +34,7 @@ public class AuthController : ControllerBase
             return ApiResult.Fail("用户名或密码不能为空");
         var user = await _users.Authenticate(request.UserName, request.Password, HttpContext.RequestAborted);
         if (user == null)
-            return ApiResult.Fail("用户名或密码错误",401);
+            return ApiResult.Fail("用户名或密码错误",ResultCode.Unauthorized);
         var claims = new List<System.Security.Claims.Claim>
         {
             new("user_name", user.UserName),

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MAX.Core.DependencyInjection;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using Store.Framework.Models;
 using Store.Framework.Repositorys;
 using Store.Users.Contracts;
@@ -28,5 +29,5 @@ public class UserService(SqlRepository repository) : IUserAuthenticationService,
 
     private async Task<User> FindAsync(string userName) =>
         await repository.Select.Where(x => x.UserName == userName).FirstAsync()
-        ?? throw new AppException("用户不存在", 404);
+        ?? throw new AppException("用户不存在", ResultCode.NotFound);
 }

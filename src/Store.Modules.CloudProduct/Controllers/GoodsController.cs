@@ -124,69 +124,69 @@ public class GoodsController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
 
         if (request.PageIndex < 1)
         {
-            throw new AppException("页码必须大于0", 1001);
+            throw new AppException("页码必须大于0", ResultCode.ValidationError);
         }
 
         if (request.PageSize < 1 || request.PageSize > 2000)
         {
-            throw new AppException("每页数量必须在1-2000之间", 1001);
+            throw new AppException("每页数量必须在1-2000之间", ResultCode.ValidationError);
         }
 
         if (request.MinPrice.HasValue && request.MinPrice.Value < 0)
         {
-            throw new AppException("最低价格不能小于0", 1001);
+            throw new AppException("最低价格不能小于0", ResultCode.ValidationError);
         }
 
         if (request.MaxPrice.HasValue && request.MaxPrice.Value < 0)
         {
-            throw new AppException("最高价格不能小于0", 1001);
+            throw new AppException("最高价格不能小于0", ResultCode.ValidationError);
         }
 
         if (request.MinPrice.HasValue && request.MaxPrice.HasValue &&
             request.MinPrice.Value > request.MaxPrice.Value)
         {
-            throw new AppException("最低价格不能大于最高价格", 1001);
+            throw new AppException("最低价格不能大于最高价格", ResultCode.ValidationError);
         }
 
         if (request.MinSoldQuantity.HasValue && request.MinSoldQuantity.Value < 0)
         {
-            throw new AppException("最低销量不能小于0", 1001);
+            throw new AppException("最低销量不能小于0", ResultCode.ValidationError);
         }
 
         if (request.MaxSoldQuantity.HasValue && request.MaxSoldQuantity.Value < 0)
         {
-            throw new AppException("最高销量不能小于0", 1001);
+            throw new AppException("最高销量不能小于0", ResultCode.ValidationError);
         }
 
         if (request.MinSoldQuantity.HasValue && request.MaxSoldQuantity.HasValue &&
             request.MinSoldQuantity.Value > request.MaxSoldQuantity.Value)
         {
-            throw new AppException("最低销量不能大于最高销量", 1001);
+            throw new AppException("最低销量不能大于最高销量", ResultCode.ValidationError);
         }
 
         if (request.CatId2.HasValue && !request.CatId1.HasValue)
         {
-            throw new AppException("选择二级类目时必须先选择一级类目", 1001);
+            throw new AppException("选择二级类目时必须先选择一级类目", ResultCode.ValidationError);
         }
 
         if (request.CatId3.HasValue && !request.CatId2.HasValue)
         {
-            throw new AppException("选择三级类目时必须先选择二级类目", 1001);
+            throw new AppException("选择三级类目时必须先选择二级类目", ResultCode.ValidationError);
         }
 
         if (request.CatId4.HasValue && !request.CatId3.HasValue)
         {
-            throw new AppException("选择四级类目时必须先选择三级类目", 1001);
+            throw new AppException("选择四级类目时必须先选择三级类目", ResultCode.ValidationError);
         }
 
         if (request.Platform.HasValue && request.Platform.Value < 0)
         {
-            throw new AppException("平台类型无效", 1001);
+            throw new AppException("平台类型无效", ResultCode.ValidationError);
         }
 
         if (string.IsNullOrWhiteSpace(request.Title) &&
@@ -200,7 +200,7 @@ public class GoodsController : AppControllerBase
             !request.MaxSoldQuantity.HasValue &&
             !request.Platform.HasValue)
         {
-            throw new AppException("请至少提供一个搜索条件", 1001);
+            throw new AppException("请至少提供一个搜索条件", ResultCode.ValidationError);
         }
 
         var result = await _goodsService.SearchGoodsAsync(request);
@@ -223,7 +223,7 @@ public class GoodsController : AppControllerBase
     {
         if (string.IsNullOrWhiteSpace(keyword))
         {
-            throw new AppException("填写关键字", 1001);
+            throw new AppException("填写关键字", ResultCode.ValidationError);
         }
 
         var request = new GoodsSearchRequest
@@ -259,7 +259,7 @@ public class GoodsController : AppControllerBase
 
         if (!System.IO.File.Exists(filePath))
         {
-            throw new AppException($"找不到测试数据文件: {filePath}", 404);
+            throw new AppException($"找不到测试数据文件: {filePath}", ResultCode.NotFound);
         }
 
         var content = await System.IO.File.ReadAllTextAsync(filePath);
@@ -267,7 +267,7 @@ public class GoodsController : AppControllerBase
 
         if (goods == null)
         {
-            throw new AppException("未找到匹配的转换器，无法解析测试数据", 2001);
+            throw new AppException("未找到匹配的转换器，无法解析测试数据", ResultCode.BusinessError);
         }
 
         var item = new GoodsImportItem { Goods = goods, RawData = content };
@@ -285,7 +285,7 @@ public class GoodsController : AppControllerBase
     {
         if (files == null || files.Count == 0)
         {
-            throw new AppException("请选择要导入的 JSON 文件", 1001);
+            throw new AppException("请选择要导入的 JSON 文件", ResultCode.ValidationError);
         }
 
         var items = new List<GoodsImportItem>();
@@ -394,7 +394,7 @@ public class GoodsController : AppControllerBase
     {
         if (document == null || document.Id <= 0)
         {
-            throw new AppException("请提供有效的搜索文档", 1001);
+            throw new AppException("请提供有效的搜索文档", ResultCode.ValidationError);
         }
 
         await _searchService.AddDocumentAsync(document);
@@ -412,11 +412,11 @@ public class GoodsController : AppControllerBase
         try
         {
             var raw = await GetRawDataOrThrowAsync(goodsId);
-            return JsonNode.Parse(raw) ?? throw new AppException("商品详情解析失败", 2001);
+            return JsonNode.Parse(raw) ?? throw new AppException("商品详情解析失败", ResultCode.BusinessError);
         }
         catch (Exception ex) when (ex is not AppException)
         {
-            throw new AppException(ex.Message, 2001);
+            throw new AppException(ex.Message, ResultCode.BusinessError);
         }
     }
 
@@ -434,7 +434,7 @@ public class GoodsController : AppControllerBase
         }
         catch (Exception ex) when (ex is not AppException)
         {
-            throw new AppException(ex.Message, 2001);
+            throw new AppException(ex.Message, ResultCode.BusinessError);
         }
     }
 
@@ -456,7 +456,7 @@ public class GoodsController : AppControllerBase
     {
         if (ids == null || ids.Length == 0)
         {
-            throw new AppException("请提供要删除的商品ID", 1001);
+            throw new AppException("请提供要删除的商品ID", ResultCode.ValidationError);
         }
 
         return await _goodsService.DeleteGoodsAsync(ids);
@@ -489,13 +489,13 @@ public class GoodsController : AppControllerBase
     /// </summary>
     private async Task<string> GetRawDataOrThrowAsync(long goodsId)
     {
-        if (goodsId <= 0) throw new AppException("商品ID无效", 1001);
+        if (goodsId <= 0) throw new AppException("商品ID无效", ResultCode.ValidationError);
 
         var raw = await _rawDataStorage.ReadAsync(goodsId);
         if (raw == null)
         {
             lock (NoGoodsLock) System.IO.File.AppendAllText("./NoGoods.txt", $"{goodsId}{Environment.NewLine}");
-            throw new AppException($"商品原始数据不存在: {goodsId}", 404);
+            throw new AppException($"商品原始数据不存在: {goodsId}", ResultCode.NotFound);
         }
 
         return raw;

@@ -32,20 +32,20 @@ public class UserFavoritesController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
         request.UserName = ResolveUserName(request.UserName);
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         if (request.GoodsIds == null || request.GoodsIds.Count == 0)
         {
-            throw new AppException("请提供要收藏的商品编号", 1001);
+            throw new AppException("请提供要收藏的商品编号", ResultCode.ValidationError);
         }
         if (request.GroupId < 0)
         {
-            throw new AppException("收藏分组无效", 1001);
+            throw new AppException("收藏分组无效", ResultCode.ValidationError);
         }
         return await _favoritesService.AddFavoritesAsync(request);
     }
@@ -66,16 +66,16 @@ public class UserFavoritesController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
         request.UserName = ResolveUserName(request.UserName);
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         if (request.GoodsIds == null || request.GoodsIds.Count == 0)
         {
-            throw new AppException("请提供要取消收藏的商品编号", 1001);
+            throw new AppException("请提供要取消收藏的商品编号", ResultCode.ValidationError);
         }
         return await _favoritesService.RemoveFavoritesAsync(request);
     }
@@ -88,16 +88,16 @@ public class UserFavoritesController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
         request.UserName = ResolveUserName(request.UserName);
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         if (string.IsNullOrWhiteSpace(request.GroupName))
         {
-            throw new AppException("分组名不能为空", 1001);
+            throw new AppException("分组名不能为空", ResultCode.ValidationError);
         }
         return await _favoritesService.CreateGroupAsync(request);
     }
@@ -111,7 +111,7 @@ public class UserFavoritesController : AppControllerBase
         var resolved = ResolveUserName(userName);
         if (string.IsNullOrWhiteSpace(resolved))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         return await _favoritesService.GetGroupsAsync(resolved);
     }
@@ -124,12 +124,12 @@ public class UserFavoritesController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
         request.UserName = ResolveUserName(request.UserName);
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         return await _favoritesService.GetFavoriteStatusAsync(request);
     }
@@ -142,64 +142,64 @@ public class UserFavoritesController : AppControllerBase
     {
         if (request == null)
         {
-            throw new AppException("请求参数不能为空", 1001);
+            throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         }
         request.UserName = ResolveUserName(request.UserName);
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
         if (request.PageIndex < 1)
         {
-            throw new AppException("页码必须大于0", 1001);
+            throw new AppException("页码必须大于0", ResultCode.ValidationError);
         }
         if (request.PageSize < 1 || request.PageSize > 2000)
         {
-            throw new AppException("每页数量必须在1-2000之间", 1001);
+            throw new AppException("每页数量必须在1-2000之间", ResultCode.ValidationError);
         }
         if (request.MinPrice < 0)
         {
-            throw new AppException("最低价格不能小于0", 1001);
+            throw new AppException("最低价格不能小于0", ResultCode.ValidationError);
         }
         if (request.MaxPrice < 0)
         {
-            throw new AppException("最高价格不能小于0", 1001);
+            throw new AppException("最高价格不能小于0", ResultCode.ValidationError);
         }
         if (request.MinPrice > request.MaxPrice)
         {
-            throw new AppException("最低价格不能大于最高价格", 1001);
+            throw new AppException("最低价格不能大于最高价格", ResultCode.ValidationError);
         }
         if (request.MinSoldQuantity < 0)
         {
-            throw new AppException("最低销量不能小于0", 1001);
+            throw new AppException("最低销量不能小于0", ResultCode.ValidationError);
         }
         if (request.MaxSoldQuantity < 0)
         {
-            throw new AppException("最高销量不能小于0", 1001);
+            throw new AppException("最高销量不能小于0", ResultCode.ValidationError);
         }
         if (request.MinSoldQuantity > request.MaxSoldQuantity)
         {
-            throw new AppException("最低销量不能大于最高销量", 1001);
+            throw new AppException("最低销量不能大于最高销量", ResultCode.ValidationError);
         }
         if (request.CatId2 != null && request.CatId1 == null)
         {
-            throw new AppException("选择二级类目时必须先选择一级类目", 1001);
+            throw new AppException("选择二级类目时必须先选择一级类目", ResultCode.ValidationError);
         }
         if (request.CatId3 != null && request.CatId2 == null)
         {
-            throw new AppException("选择三级类目时必须先选择二级类目", 1001);
+            throw new AppException("选择三级类目时必须先选择二级类目", ResultCode.ValidationError);
         }
         if (request.CatId4 != null && request.CatId3 == null)
         {
-            throw new AppException("选择四级类目时必须先选择三级类目", 1001);
+            throw new AppException("选择四级类目时必须先选择三级类目", ResultCode.ValidationError);
         }
         if (request.GroupId < 0)
         {
-            throw new AppException("收藏分组无效", 1001);
+            throw new AppException("收藏分组无效", ResultCode.ValidationError);
         }
         if (request.Platform < 0)
         {
-            throw new AppException("平台类型无效", 1001);
+            throw new AppException("平台类型无效", ResultCode.ValidationError);
         }
         var (list, total) = await _favoritesService.SearchFavoritesAsync(request);
         return new PageData<UserFavoriteItem>()

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MAX.Core.DependencyInjection;
@@ -40,7 +41,7 @@ namespace Store.Modules.CloudProduct.Services
                 command.Parameters.AddWithValue("@name", name);
                 var result = await command.ExecuteScalarAsync();
                 if (result is null or DBNull || Convert.ToInt32(result) != 1)
-                    throw new AppException("商品索引正在处理，请稍后重试", 2001);
+                    throw new AppException("商品索引正在处理，请稍后重试", ResultCode.BusinessError);
                 return connection;
             }
             catch

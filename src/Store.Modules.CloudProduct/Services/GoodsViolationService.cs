@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using Store.Modules.CloudProduct.Dtos;
 using Store.Modules.CloudProduct.Entities;
 using Store.Modules.CloudProduct.Repositorys;
@@ -25,7 +26,7 @@ public class GoodsViolationService(
     public static Dictionary<long, string[]> ValidateAndGroup(ReportGoodsViolationItem[]? items)
     {
         if (items == null || items.Length is < 1 or > 1000)
-            throw new AppException("每次请提供1-1000条违规记录", 1001);
+            throw new AppException("每次请提供1-1000条违规记录", ResultCode.ValidationError);
 
         for (var index = 0; index < items.Length; index++)
         {
@@ -33,7 +34,7 @@ public class GoodsViolationService(
             if (item == null || item.GoodsId <= 0
                 || string.IsNullOrWhiteSpace(item.Reasons) || item.Reasons.Trim().Length > 100)
                 throw new AppException($"第{index + 1}条记录须提供有效商品编号和一个违规原因，原因去除首尾空白后须为1-100个字符",
-                    1001);
+                    ResultCode.ValidationError);
         }
 
         // Ordinal Distinct keeps reasons that differ only in case as separate entries. For
@@ -87,7 +88,7 @@ public class GoodsViolationService(
     public async Task RecordLogsAsync(RecordViolationLogRequest[]? items)
     {
         if (items == null || items.Length is < 1 or > 1000)
-            throw new AppException("每次请提供1-1000条违规日志", 1001);
+            throw new AppException("每次请提供1-1000条违规日志", ResultCode.ValidationError);
 
         var logs = new GoodsViolationLogEntity[items.Length];
         // One timestamp is shared by the whole batch, so all logs from one call get the same
@@ -101,7 +102,7 @@ public class GoodsViolationService(
                 || item.Action is not (
                     ViolationLogAction.Report or ViolationLogAction.AutoListingExcluded or ViolationLogAction.AutoOffShelf))
                 throw new AppException($"第{index + 1}条日志须提供有效店铺编号、商品编号、违规类型和动作（1、2或3）",
-                    1001);
+                    ResultCode.ValidationError);
             logs[index] = new GoodsViolationLogEntity
             {
                 ShopId = item.ShopId.Trim(),
@@ -116,7 +117,7 @@ public class GoodsViolationService(
         // example, reasons [3, 3, 5] give 2 ids and need a count of 2.
         var reasonIds = logs.Select(x => (uint)x.ReasonId).Distinct().ToArray();
         if (await repository.CountReasonsAsync(reasonIds) != reasonIds.Length)
-            throw new AppException("违规类型不存在，请从违规字典中选择", 1001);
+            throw new AppException("违规类型不存在，请从违规字典中选择", ResultCode.ValidationError);
 
         await repository.InsertLogsAsync(logs);
     }
@@ -127,7 +128,7 @@ public class GoodsViolationService(
         if (shopIds == null || shopIds.Length is < 1 or > 1000
             || shopIds.Any(id => string.IsNullOrWhiteSpace(id) || id.Trim().Length > 64)
             || goodsId <= 0 || beforeId < 0 || size is < 1 or > 200)
-            throw new AppException("请提供1-1000个有效商铺编号、有效的商品及分页参数，每页允许1-200条", 1001);
+            throw new AppException("请提供1-1000个有效商铺编号、有效的商品及分页参数，每页允许1-200条", ResultCode.ValidationError);
 
         // Ids are trimmed and de-duplicated here, after validation has already limited each one to
         // 64 characters.
@@ -140,7 +141,7 @@ public class GoodsViolationService(
     public async Task<List<GoodsViolationStatus>> GetStatusAsync(long[]? ids)
     {
         if (ids == null || ids.Length is < 1 or > 1000 || ids.Any(x => x <= 0))
-            throw new AppException("请提供1-1000个正数商品编号", 1001);
+            throw new AppException("请提供1-1000个正数商品编号", ResultCode.ValidationError);
         // Duplicate ids are removed while keeping first-seen order, so [5, 2, 5] returns entries
         // for 5 and then 2.
         var distinct = ids.Distinct().ToArray();
@@ -162,7 +163,7 @@ public class GoodsViolationService(
     public async Task<RemoveGoodsViolationsResult> RemoveAsync(long[]? ids)
     {
         if (ids == null || ids.Length is < 1 or > 1000 || ids.Any(x => x <= 0))
-            throw new AppException("请提供1-1000个正数商品编号", 1001);
+            throw new AppException("请提供1-1000个正数商品编号", ResultCode.ValidationError);
         var distinct = ids.Distinct().ToArray();
         var result = new RemoveGoodsViolationsResult();
         // Only the database release holds the lock. The slow index rebuild runs outside it, so
@@ -216,7 +217,7 @@ public class GoodsViolationService(
     public Task<List<long>> GetGoodsIdsByReasonAsync(uint reasonId, long afterGoodsId = 0, int pageSize = 100)
     {
         if (reasonId == 0 || afterGoodsId < 0 || pageSize is < 1 or > 1000)
-            throw new AppException("原因ID或分页参数无效", 1001);
+            throw new AppException("原因ID或分页参数无效", ResultCode.ValidationError);
         return repository.GetByReasonAsync(reasonId, afterGoodsId, pageSize);
     }
 

@@ -84,7 +84,7 @@ public sealed class ImageAnalysisQuotaService : IDisposable
 
         // A null or unsuccessful result throws code 2001 and never returns false. The message may
         // be null when the body deserializes to null.
-        throw new AppException(result?.Msg, 2001);
+        throw new AppException(result?.Msg, ResultCode.BusinessError);
     }
 
     /// <summary>
@@ -117,6 +117,6 @@ public sealed class ImageAnalysisQuotaService : IDisposable
             return result.Data;
         }
 
-        throw new AppException(result?.Msg, 2001);
+        throw new AppException(result?.Msg, ResultCode.BusinessError);
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Linq.Expressions;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using MAX.Plugins;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -69,7 +70,7 @@ internal class OpenSearchService : IOpenSearchService
         // 连不上节点或其他错误时抛出，以免调用方把"节点不可用"误当作"索引不存在"（例如删除文档时直接跳过）。
         if (response.ApiCall?.Success != true)
         {
-            throw new AppException("检查商品索引是否存在失败: " + response.DebugInformation, 2001);
+            throw new AppException("检查商品索引是否存在失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         return response.Exists;
@@ -97,7 +98,7 @@ internal class OpenSearchService : IOpenSearchService
                 return (false, false, null, null);
             }
 
-            throw new AppException("读取商品索引映射失败: " + getResponse.DebugInformation, 2001);
+            throw new AppException("读取商品索引映射失败: " + getResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         // 请求成功但结果中没有该索引名（例如名称解析到了别的索引），视为映射不健康。
@@ -143,7 +144,7 @@ internal class OpenSearchService : IOpenSearchService
                 d => d.RequestConfiguration(r => r.RequestTimeout(AdminTimeout)));
             if (!deleteResponse.IsValid && !IsError(deleteResponse, IndexNotFoundError))
             {
-                throw new AppException("删除损坏的商品索引失败: " + deleteResponse.DebugInformation, 2001);
+                throw new AppException("删除损坏的商品索引失败: " + deleteResponse.DebugInformation, ResultCode.BusinessError);
             }
         }
 
@@ -159,7 +160,7 @@ internal class OpenSearchService : IOpenSearchService
         // 只有 IK 尝试和 standard 回退都失败（或节点不可用）时才会走到这里。
         if (!createResponse.IsValid)
         {
-            throw new AppException("商品索引创建失败: " + createResponse.DebugInformation, 2001);
+            throw new AppException("商品索引创建失败: " + createResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         _logger.LogInformation("商品索引 [{Index}] 创建成功。", _indexName);
@@ -207,7 +208,7 @@ internal class OpenSearchService : IOpenSearchService
 
         if (!deleteResponse.IsValid && !IsError(deleteResponse, IndexNotFoundError))
         {
-            throw new AppException($"删除商品索引 {_indexName} 失败: {deleteResponse.DebugInformation}", 2001);
+            throw new AppException($"删除商品索引 {_indexName} 失败: {deleteResponse.DebugInformation}", ResultCode.BusinessError);
         }
 
         _logger.LogInformation("商品索引 [{Index}] 已删除，准备重建。", _indexName);
@@ -228,7 +229,7 @@ internal class OpenSearchService : IOpenSearchService
 
         if (!response.IsValid)
         {
-            throw new AppException($"删除商品索引 {_indexName} 失败: {response.DebugInformation}", 2001);
+            throw new AppException($"删除商品索引 {_indexName} 失败: {response.DebugInformation}", ResultCode.BusinessError);
         }
 
         _logger.LogInformation("商品索引 [{Index}] 已删除。", _indexName);
@@ -239,7 +240,7 @@ internal class OpenSearchService : IOpenSearchService
         if (document == null) throw new ArgumentNullException(nameof(document));
         if (document.Id <= 0)
         {
-            throw new AppException("商品搜索文档的 ID 必须大于 0", 1001);
+            throw new AppException("商品搜索文档的 ID 必须大于 0", ResultCode.ValidationError);
         }
 
         // 写入前确保索引存在且映射健康，避免节点按动态映射自动建出没有分析器的索引。
@@ -254,7 +255,7 @@ internal class OpenSearchService : IOpenSearchService
 
         if (!response.IsValid)
         {
-            throw new AppException("写入商品索引文档失败: " + response.DebugInformation, 2001);
+            throw new AppException("写入商品索引文档失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
     }
 
@@ -275,13 +276,13 @@ internal class OpenSearchService : IOpenSearchService
         // 整个请求失败（连不上节点、超时、请求被拒）时抛出；单条失败不影响其他文档，只返回成功写入的 ID。
         if (response.ApiCall?.Success != true || response.Items == null)
         {
-            throw new AppException("批量写入商品索引失败: " + response.DebugInformation, 2001);
+            throw new AppException("批量写入商品索引失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         var indexedIds = new List<long>(docs.Count);
         foreach (var item in response.Items)
         {
-            if (item.Error == null && item.Status is 200 or 201 && long.TryParse(item.Id, out var id))
+            if (item.Error == null && item.Status is StatusCodes.Status200OK or StatusCodes.Status201Created && long.TryParse(item.Id, out var id))
             {
                 indexedIds.Add(id);
             }
@@ -316,19 +317,19 @@ internal class OpenSearchService : IOpenSearchService
 
         if (response.ApiCall?.Success != true || response.Items == null)
         {
-            throw new AppException("删除商品索引文档失败: " + response.DebugInformation, 2001);
+            throw new AppException("删除商品索引文档失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         // 文档本来就不存在（404 not_found）不算错误；其余单条失败都要抛出，
         // 因为调用方会在删除成功后把商品标记为已下架。
         var failures = response.Items
-            .Where(item => item.Error != null || item.Status is not (200 or 404))
+            .Where(item => item.Error != null || item.Status is not (StatusCodes.Status200OK or StatusCodes.Status404NotFound))
             .Select(item => $"{item.Id}({item.Status} {item.Error?.Type}: {item.Error?.Reason})")
             .ToList();
         if (failures.Count > 0)
         {
             throw new AppException(
-                $"删除商品索引文档失败：{failures.Count}/{idList.Count} 条，例如 {string.Join("; ", failures.Take(5))}", 2001);
+                $"删除商品索引文档失败：{failures.Count}/{idList.Count} 条，例如 {string.Join("; ", failures.Take(5))}", ResultCode.BusinessError);
         }
     }
 
@@ -447,7 +448,7 @@ internal class OpenSearchService : IOpenSearchService
                 return (0, []);
             }
 
-            throw new AppException("商品检索失败: " + searchResponse.DebugInformation, 2001);
+            throw new AppException("商品检索失败: " + searchResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         return (searchResponse.Total, searchResponse.Documents.ToList());
@@ -598,7 +599,7 @@ internal class OpenSearchService : IOpenSearchService
 
         if (!response.IsValid)
         {
-            throw new AppException("刷新商品索引失败: " + response.DebugInformation, 2001);
+            throw new AppException("刷新商品索引失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
     }
 
@@ -616,7 +617,7 @@ internal class OpenSearchService : IOpenSearchService
                 return 0;
             }
 
-            throw new AppException("统计商品索引失败: " + response.DebugInformation, 2001);
+            throw new AppException("统计商品索引失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         return response.Count;

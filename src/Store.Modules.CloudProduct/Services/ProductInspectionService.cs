@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MAX.Core.DependencyInjection;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using MAX.Framework.Security;
 using MAX.Framework.Validation;
 using Microsoft.Extensions.DependencyInjection;
@@ -70,13 +71,13 @@ public sealed class ProductInspectionService(IInspectionIntegration integration,
                     });
                     if (availableQuota <= 0)
                     {
-                        throw new AppException("AI检测可用数量为0", 2001);
+                        throw new AppException("AI检测可用数量为0", ResultCode.BusinessError);
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "调用图片识别扣费程序失败");
-                    throw new AppException("AI检测可用数量为0", 2001);
+                    throw new AppException("AI检测可用数量为0", ResultCode.BusinessError);
                 }
 
                 using var stream = new MemoryStream(image, writable: false);
@@ -110,7 +111,7 @@ public sealed class ProductInspectionService(IInspectionIntegration integration,
         catch (Exception ex)
         {
             logger.LogError(ex, "调用图片识别扣费程序失败");
-            throw new AppException("AI检测可用数量为0", 2001);
+            throw new AppException("AI检测可用数量为0", ResultCode.BusinessError);
         }
 
         return result;

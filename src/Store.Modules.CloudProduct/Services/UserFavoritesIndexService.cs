@@ -1,6 +1,7 @@
 using System.Text.Json;
 using MAX.Core.DependencyInjection;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using MAX.Plugins;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -71,7 +72,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
         // error does not cause the index to be deleted.
         if (!getResponse.IsValid)
         {
-            throw new AppException("读取收藏索引映射失败: " + getResponse.DebugInformation, 2001);
+            throw new AppException("读取收藏索引映射失败: " + getResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         // The get call succeeded but the response does not contain this index name, for example
@@ -120,7 +121,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
                 d => d.RequestConfiguration(r => r.RequestTimeout(AdminTimeout)));
             if (!deleteResponse.IsValid)
             {
-                throw new AppException("删除损坏的收藏索引失败: " + deleteResponse.DebugInformation, 2001);
+                throw new AppException("删除损坏的收藏索引失败: " + deleteResponse.DebugInformation, ResultCode.BusinessError);
             }
         }
 
@@ -137,7 +138,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
         // This is reached only when both the IK attempt and the standard fallback have failed.
         if (!createResponse.IsValid)
         {
-            throw new AppException("收藏索引创建失败: " + createResponse.DebugInformation, 2001);
+            throw new AppException("收藏索引创建失败: " + createResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         _logger.LogInformation("收藏索引 [{Index}] 创建成功。", _indexName);
@@ -194,7 +195,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!deleteResponse.IsValid)
         {
-            throw new AppException($"删除收藏索引 {_indexName} 失败: {deleteResponse.DebugInformation}", 2001);
+            throw new AppException($"删除收藏索引 {_indexName} 失败: {deleteResponse.DebugInformation}", ResultCode.BusinessError);
         }
 
         _logger.LogInformation("收藏索引 [{Index}] 已删除，准备重建。", _indexName);
@@ -215,7 +216,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!updateResponse.IsValid)
         {
-            throw new AppException("更新收藏安全状态索引失败: " + updateResponse.DebugInformation, 2001);
+            throw new AppException("更新收藏安全状态索引失败: " + updateResponse.DebugInformation, ResultCode.BusinessError);
         }
     }
 
@@ -226,7 +227,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!response.IsValid)
         {
-            throw new AppException("刷新收藏索引失败: " + response.DebugInformation, 2001);
+            throw new AppException("刷新收藏索引失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
     }
 
@@ -250,7 +251,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!bulkResponse.IsValid)
         {
-            throw new AppException("批量写入收藏索引失败: " + bulkResponse.DebugInformation, 2001);
+            throw new AppException("批量写入收藏索引失败: " + bulkResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         // The refresh makes the new documents visible to the next search immediately instead of
@@ -285,7 +286,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!response.IsValid)
         {
-            throw new AppException("删除收藏索引文档失败: " + response.DebugInformation, 2001);
+            throw new AppException("删除收藏索引文档失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         await RefreshIndexAsync();
@@ -299,7 +300,7 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
 
         if (!response.IsValid)
         {
-            throw new AppException("统计收藏索引失败: " + response.DebugInformation, 2001);
+            throw new AppException("统计收藏索引失败: " + response.DebugInformation, ResultCode.BusinessError);
         }
 
         return response.Count;
@@ -312,14 +313,14 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
         if (request == null) throw new ArgumentNullException(nameof(request));
         if (string.IsNullOrWhiteSpace(request.UserName))
         {
-            throw new AppException("用户名不能为空", 1001);
+            throw new AppException("用户名不能为空", ResultCode.ValidationError);
         }
 
         // SafeStatus encodes 0 = all, 1 = safe, 2 = flagged, 3 = not yet checked; anything outside
         // 0..3 is rejected before a query is built.
         if (request.SafeStatus < 0 || request.SafeStatus > 3)
         {
-            throw new AppException("状态必须为 0（全部）、1（安全）、2（违规）或 3（未检测）", 1001);
+            throw new AppException("状态必须为 0（全部）、1（安全）、2（违规）或 3（未检测）", ResultCode.ValidationError);
         }
 
         var keyword = request.Title;
@@ -451,12 +452,12 @@ internal class UserFavoritesIndexService : IUserFavoritesIndexService, ISingleto
         }
         catch (OpenSearchClientException ex) when (ex.Response?.Success == false)
         {
-            throw new AppException($"收藏检索超时或失败（{QueryTimeout.TotalSeconds}秒）: {ex.Message}", 2001);
+            throw new AppException($"收藏检索超时或失败（{QueryTimeout.TotalSeconds}秒）: {ex.Message}", ResultCode.BusinessError);
         }
 
         if (!searchResponse.IsValid)
         {
-            throw new AppException("收藏检索失败: " + searchResponse.DebugInformation, 2001);
+            throw new AppException("收藏检索失败: " + searchResponse.DebugInformation, ResultCode.BusinessError);
         }
 
         return (searchResponse.Total, searchResponse.Documents.ToList());

@@ -1,6 +1,7 @@
 using MAX.Core.DependencyInjection;
 using MAX.Framework.Validation;
 using MAX.Framework.Commons;
+using MAX.Framework.Dtos;
 using FreeSql;
 using FreeSql.DataAnnotations;
 using Store.Modules.CloudProduct.Dtos;
@@ -41,17 +42,17 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
 
     public async Task<int> AddFavoritesAsync(AddUserFavoriteRequest request)
     {
-        if (request == null) throw new AppException("请求参数不能为空", 1001);
+        if (request == null) throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         var userName = request.UserName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
         // Favorites are stored under the main account's user name, not the name as given.
         var mainUser = await _queryService.GetMainUser(userName);
         userName = mainUser.UserName;
         // Non-positive and duplicate ids are dropped. Only an empty remaining list is rejected.
         var goodsIds = request.GoodsIds?.Where(x => x > 0).Distinct().ToList() ?? [];
-        if (goodsIds.Count == 0) throw new AppException("请提供要收藏的商品编号", 1001);
+        if (goodsIds.Count == 0) throw new AppException("请提供要收藏的商品编号", ResultCode.ValidationError);
         // Group 0 is the default group and needs no row. Positive ids must belong to this user.
-        if (request.GroupId < 0) throw new AppException("收藏分组无效", 1001);
+        if (request.GroupId < 0) throw new AppException("收藏分组无效", ResultCode.ValidationError);
 
         await using var _ = await _indexLock.AcquireFavoritesAsync();
         if (request.GroupId > 0)
@@ -59,7 +60,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
             var group = await _groupRepository.Select
                 .Where(x => x.Id == request.GroupId && x.UserName == userName)
                 .FirstAsync();
-            if (group == null) throw new AppException($"收藏分组不存在: {request.GroupId}", 1001);
+            if (group == null) throw new AppException($"收藏分组不存在: {request.GroupId}", ResultCode.ValidationError);
         }
 
         var groupName = await ResolveGroupNameAsync(userName, request.GroupId);
@@ -104,7 +105,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
                             .Where(x => x.UserName == userName && x.GoodsId == goods.GoodsId)
                             .FirstAsync();
                         if (favorite == null)
-                            throw new AppException($"收藏商品失败（{goods.GoodsId}）: {ex.Message}", 2001);
+                            throw new AppException($"收藏商品失败（{goods.GoodsId}）: {ex.Message}", ResultCode.BusinessError);
                     }
                 }
 
@@ -148,7 +149,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         RequestValidator.Validate(request);
         // NumberStyles.None allows digits only: no sign, whitespace or separators. So "12" parses,
         // while " 12", "+12" and "1,2" are rejected.
-        if (!long.TryParse(request.ProductId, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var goodsId) || goodsId <= 0) throw new AppException("商品编号必须是正整数", 1001);
+        if (!long.TryParse(request.ProductId, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var goodsId) || goodsId <= 0) throw new AppException("商品编号必须是正整数", ResultCode.ValidationError);
         var userName = (await _queryService.GetMainUser(request.UserName.Trim())).UserName;
         await using var _ = await _indexLock.AcquireFavoritesAsync();
         using var work = _favoriteRepository.Orm.CreateUnitOfWork();
@@ -156,7 +157,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
         // the unit of work is disposed uncommitted and the IsSafe change is discarded.
         work.GetOrBeginTransaction(true);
         var favorite = await work.Orm.Select<UserGoodsFavoriteEntity>().Where(x => x.UserName == userName && x.GoodsId == goodsId).FirstAsync()
-            ?? throw new AppException("该用户尚未收藏此商品", 404);
+            ?? throw new AppException("该用户尚未收藏此商品", ResultCode.NotFound);
         await work.Orm.Update<UserGoodsFavoriteEntity>().Set(x => x.IsSafe, request.IsSafe).Where(x => x.Id == favorite.Id).ExecuteAffrowsAsync();
         await _indexService.UpdateSafetyAsync(UserFavoritesSearchDocument.BuildId(favorite.UserName, goodsId), request.IsSafe!.Value);
         work.Commit();
@@ -164,11 +165,11 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
 
     public async Task<int> RemoveFavoritesAsync(RemoveUserFavoritesRequest request)
     {
-        if (request == null) throw new AppException("请求参数不能为空", 1001);
+        if (request == null) throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         var userName = request.UserName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
         var goodsIds = request.GoodsIds?.Where(x => x > 0).Distinct().ToList() ?? [];
-        if (goodsIds.Count == 0) throw new AppException("请提供要取消收藏的商品编号", 1001);
+        if (goodsIds.Count == 0) throw new AppException("请提供要取消收藏的商品编号", ResultCode.ValidationError);
         userName = (await _queryService.GetMainUser(userName)).UserName;
 
         await using var _ = await _indexLock.AcquireFavoritesAsync();
@@ -196,14 +197,14 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
 
     public async Task<bool> CreateGroupAsync(CreateUserFavoriteGroupRequest request)
     {
-        if (request == null) throw new AppException("请求参数不能为空", 1001);
+        if (request == null) throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         var userName = request.UserName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
         var groupName = request.GroupName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(groupName)) throw new AppException("分组名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(groupName)) throw new AppException("分组名不能为空", ResultCode.ValidationError);
         // Names are compared after trimming, and a name already used by this user returns false
         // rather than throwing.
-        if (groupName.Length > 255) throw new AppException("分组名长度不能超过255个字符", 1001);
+        if (groupName.Length > 255) throw new AppException("分组名长度不能超过255个字符", ResultCode.ValidationError);
         userName = (await _queryService.GetMainUser(userName)).UserName;
 
         var existing = await _groupRepository.Select
@@ -218,7 +219,7 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
     public async Task<List<UserFavoriteGroupDto>> GetGroupsAsync(string userName)
     {
         userName = userName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
         userName = (await _queryService.GetMainUser(userName)).UserName;
 
         var groups = await _groupRepository.Select
@@ -259,9 +260,9 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
 
     public async Task<List<bool>> GetFavoriteStatusAsync(UserFavoriteStatusRequest request)
     {
-        if (request == null) throw new AppException("请求参数不能为空", 1001);
+        if (request == null) throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         var userName = request.UserName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
 
         var goodsIds = request.GoodsIds ?? [];
         // An empty input yields an empty list without querying.
@@ -284,9 +285,9 @@ internal class UserFavoritesService : IUserFavoritesService, IScopedDependency
 
     public async Task<(List<UserFavoriteItem> Items, long Total)> SearchFavoritesAsync(UserFavoritesSearchRequest request)
     {
-        if (request == null) throw new AppException("请求参数不能为空", 1001);
+        if (request == null) throw new AppException("请求参数不能为空", ResultCode.ValidationError);
         var userName = request.UserName?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", 1001);
+        if (string.IsNullOrWhiteSpace(userName)) throw new AppException("用户名不能为空", ResultCode.ValidationError);
 
         var mainUser = await _queryService.GetMainUser(userName);
         // The search runs under the main account's name, which is the name AddFavoritesAsync

@@ -30,12 +30,12 @@ namespace MAX.Framework.Security
         /// <summary>
         /// 当前登录用户名。
         /// </summary>
-        public string? UserName => GetClaimValue("user_name");
+        public string? UserName => GetClaimValue(JwtClaimTypes.UserName);
 
         /// <summary>
         /// 当前登录用户昵称。
         /// </summary>
-        public string? NickName => GetClaimValue("nick_name");
+        public string? NickName => GetClaimValue(JwtClaimTypes.NickName);
 
         public IEnumerable<Claim> Claims => Principal?.Claims ?? [];
 

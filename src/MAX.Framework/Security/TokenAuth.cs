@@ -141,8 +141,8 @@ namespace MAX.Framework.Security
                 && string.Equals(token, devSection["Token"], StringComparison.Ordinal))
             {
                 var claims = new ClaimsIdentity([
-                    new Claim("user_name", devSection["UserName"]!),
-                    new Claim("nick_name", "开发测试用户")
+                    new Claim(JwtClaimTypes.UserName, devSection["UserName"]!),
+                    new Claim(JwtClaimTypes.NickName, "开发测试用户")
                 ], Scheme.Name);
                 return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(claims), Scheme.Name));
             }

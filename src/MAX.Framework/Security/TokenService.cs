@@ -42,7 +42,7 @@ public sealed class TokenService(IFreeSql db, IOptions<TokenAuthOptions> options
         string? loginIp = null, string? deviceId = null, string? deviceName = null)
     {
         ArgumentNullException.ThrowIfNull(claims);
-        var name = claims.FirstOrDefault(c => c.Type == "user_name")?.Value;
+        var name = claims.FirstOrDefault(c => c.Type == JwtClaimTypes.UserName)?.Value;
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         // Limits match the column lengths on UserToken, so oversized input fails here rather than
         // at insert.
@@ -201,9 +201,9 @@ public sealed class TokenService(IFreeSql db, IOptions<TokenAuthOptions> options
             var principal = new ClaimsPrincipal(new ClaimsIdentity(
                 [
                     new(ClaimTypes.NameIdentifier, userToken.UserName),
-                    new("user_name", cached.Account.UserName),
-                    new("nick_name", cached.Account.NickName),
-                    new("jti", userToken.Id.ToString())
+                    new(JwtClaimTypes.UserName, cached.Account.UserName),
+                    new(JwtClaimTypes.NickName, cached.Account.NickName),
+                    new(JwtClaimTypes.Jti, userToken.Id.ToString())
                 ], "Bearer"));
 
             return Task.FromResult<ClaimsPrincipal?>(principal);

@@ -37,7 +37,7 @@ public class AuthController : ControllerBase
             return ApiResult.Fail("用户名或密码错误",ResultCode.Unauthorized);
         var claims = new List<System.Security.Claims.Claim>
         {
-            new("user_name", user.UserName),
+            new(JwtClaimTypes.UserName, user.UserName),
         };
         if (request.DeviceId?.Length > 100 || request.DeviceName?.Length > 100)
             return ApiResult.Fail("设备信息最多 100 字符");
@@ -54,7 +54,7 @@ public class AuthController : ControllerBase
         var userName = _currentUser.UserName;
         if (userName is not null)
         {
-            var sid = _currentUser.GetClaimValue("jti");
+            var sid = _currentUser.GetClaimValue(JwtClaimTypes.Jti);
             if (sid is not null) _onlineUserStore.SignOutSession(userName, sid);
         }
         return ApiResult<object>.Ok(null, "操作成功");
